@@ -69,6 +69,11 @@ namespace CyneDex.Online
         private string characterNameDraft;
         private Vector2 wardrobeScroll;
         private const int DisplayNameLimit = 32;
+        private static bool IsValidDisplayName(string name)
+        {
+            int length = name?.Trim().Length ?? 0;
+            return length >= 1 && length <= DisplayNameLimit;
+        }
         private string characterError;
         private int settingsTab;
         private readonly ShipFrontMenu menu = new ShipFrontMenu();
@@ -759,7 +764,7 @@ namespace CyneDex.Online
             Transform asker = null;
             if (!string.IsNullOrEmpty(actorId))
                 seatsByActor.TryGetValue(actorId, out asker);
-            turnMarker.PointAt(asker, ship.previewCamera);
+            turnMarker.PointAt(asker, ship.previewCamera, false);
             // Their eyes follow whichever crewmate is speaking. While one seat holds the
             // stage, the others look at it and do not fidget; everyone is back by the vote.
             Transform spokenHead = asker?.GetComponent<SpaceBuddySeatPreview>()?.Head;
@@ -772,7 +777,7 @@ namespace CyneDex.Online
                 // With no asker, spokenHead is null and all seats go idle.
                 idle.Attention = seat == asker ? null : spokenHead;
                 idle.SetActivity(asker == null ? CrewActivity.Idle
-                    : seat == asker ? CrewActivity.Performing : CrewActivity.Attentive);
+                    : seat == asker ? CrewActivity.Speaking : CrewActivity.Listening);
             }
         }
 

@@ -375,6 +375,8 @@ namespace CyneDex.Online
             public VoteChoice[] votes;
         }
         [Serializable]
+        private struct EmptyPayload { }
+        [Serializable]
         private struct LanguagePayload { public string language; }
         [Serializable]
         private struct LobbyChatPayload { public string roomId; public string text; }

@@ -10,7 +10,7 @@ namespace CyneDex.Presentation {
   public sealed class ShipMenuDance : MonoBehaviour {
     const string ModelPath = "SpaceBuddy/SpaceBuddyPrepared";
     static readonly Vector3 Stage = ShipEmergencyStage.Deck;
-    static readonly Vector3 CameraOrigin = ShipEmergencyStage.Origin + new(1.49f, 1.55f, -3.05f);
+    static readonly Vector3 CameraOrigin = ShipEmergencyStage.Origin + new Vector3(1.49f, 1.55f, -3.05f);
     MenuCrewFace menuFace;
     MenuProfilePortrait profilePortrait;
     ShipPreviewController ship;

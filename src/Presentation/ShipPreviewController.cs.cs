@@ -227,7 +227,7 @@ namespace CyneDex.Presentation
             string label = human ? (appearance.head == 1 ? "Mara" : "Alex") : "Nova";
             view.ShowNameTag(previewCamera, label, human);
             SpaceBuddySeatPreview character = seat.GetComponent<SpaceBuddySeatPreview>();
-            character?.Idle?.SetActivity(won == true ? CrewActivity.Laugh : CrewActivity.Angry);
+            character?.Idle?.SetActivity(won == true ? CrewActivity.Celebrate : CrewActivity.Angry);
             if (won.HasValue)
             {
                 if (!human) character?.Helmet?.SetAiOutcome(!won.Value);

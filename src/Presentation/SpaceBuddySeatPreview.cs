@@ -440,7 +440,7 @@ namespace CyneDex.Presentation
             }
             // The ambient wave fires only while idle and not already emoting. It is rescheduled 22
             // to 40 seconds later.
-            if (time >= nextAmbient && activity == CrewActivity.None && emoteRemaining <= 0f)
+            if (time >= nextAmbient && activity == CrewActivity.Idle && emoteRemaining <= 0f)
             {
                 PlayEmote(CrewActivity.Wave);
                 nextAmbient = time + Range(22f, 40f);

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Jalvaza.Avatars
+{
+    public class HairItem : ScriptableObject
+    {
+        public GameObject HairMesh;
+    }
+}
