@@ -433,7 +433,7 @@ namespace UnityEngine
             {
                 if (option.kind == 0) { width = option.value; fixedWidth = true; }
                 else if (option.kind == 1) height = option.value;
-                else if (option.kind == 2) height = Mathf.Min(height, option.value);
+                else if (option.kind == 2) height = height > 0f ? Mathf.Min(height, option.value) : option.value;
             }
         }
 

@@ -11,20 +11,22 @@ namespace UnityEngine
     {
         sealed class Node
         {
-            public string name;
-            public float[] position, euler, scale;
-            public string[] components;
-            public string material;
-            public Node[] children;
-            public Clip[] clips;
+            public string name { get; set; }
+            public float[] position { get; set; }
+            public float[] euler { get; set; }
+            public float[] scale { get; set; }
+            public string[] components { get; set; }
+            public string material { get; set; }
+            public Node[] children { get; set; }
+            public Clip[] clips { get; set; }
             internal Mesh mesh;
             internal Material shared;
         }
 
         sealed class Clip
         {
-            public string name;
-            public float length;
+            public string name { get; set; }
+            public float length { get; set; }
         }
 
         sealed class Prefab
@@ -35,7 +37,6 @@ namespace UnityEngine
 
         static readonly Dictionary<string, Prefab> prefabs = new Dictionary<string, Prefab>();
         static readonly Dictionary<string, Object> builtins = new Dictionary<string, Object>();
-        static readonly JsonSerializerOptions options = new JsonSerializerOptions { IncludeFields = true };
 
         static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
@@ -61,7 +62,7 @@ namespace UnityEngine
             if (typeof(T) != typeof(Font)) return null;
             lock (builtins)
             {
-                if (!builtins.TryGetValue(path, out var font)) builtins[path] = font = new Font { name = path };
+                if (!builtins.TryGetValue(path ?? "", out var font)) builtins[path ?? ""] = font = new Font { name = path ?? "" };
                 return (T)font;
             }
         }
@@ -76,7 +77,7 @@ namespace UnityEngine
                 Prefab prefab = null;
                 if (File.Exists(file))
                 {
-                    var node = JsonSerializer.Deserialize<Node>(File.ReadAllText(file), options);
+                    var node = JsonSerializer.Deserialize<Node>(File.ReadAllText(file));
                     prefab = new Prefab
                     {
                         asset = Build(node, true),

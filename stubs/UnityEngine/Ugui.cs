@@ -111,8 +111,8 @@ namespace UnityEngine.EventSystems
 
         public class Entry
         {
-            public EventTriggerType eventID { get; set; }
-            public TriggerEvent callback { get; } = new TriggerEvent();
+            public EventTriggerType eventID;
+            public TriggerEvent callback = new TriggerEvent();
         }
 
         public List<Entry> triggers { get; } = new List<Entry>();
