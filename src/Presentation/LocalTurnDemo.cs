@@ -25,7 +25,7 @@ public sealed class LocalTurnDemo:MonoBehaviour{
   reveal=gameObject.AddComponent<CrewGroupReveal>();responseHolograms=gameObject.AddComponent<CrewResponseHolograms>();responseHolograms.Confirmed+=votes=>Vote(Asking,votes);cameraRig.IsTurnDemoActive=true;
   // team copies the loop index so each lambda keeps its own value; capturing a directly would
   // leave every handler seeing 2.
-  for(int a=0;a<2;a++){int team=a;terminals[a]=gameObject.AddComponent<CrewTerminalView>();terminals[a].Build(cameraRig.previewCamera,a,true,audio);terminals[a].SubmitRequested+=()=>Submit(team);terminals[a].BallotRequested+=ballot=>Vote(team,ballot);}Restart();}
+  for(int a=0;a<2;a++){int team=a;terminals[a]=gameObject.AddComponent<CrewTerminalView>();terminals[a].Build(cameraRig.previewCamera,a,true,audio);terminals[a].SubmitRequested+=()=>Submit(team);terminals[a].BallotRequested+=ballot=>Vote(team,ballot);terminals[a].OpenRequested+=()=>{cameraRig.IsTurnDemoActive=true;Restart();};}Restart();}
 
  void Restart(){StopAllCoroutines();halfIndex=0;board=new Scoreboard{totalRounds=3,rows=new[]{new ScoreRow{team="BLUE"},new ScoreRow{team="RED"}},players=new[]{
    new PlayerScoreRow{team="BLUE",nickname="Radu"},new PlayerScoreRow{team="BLUE",nickname="Ioana"},

@@ -36,6 +36,7 @@ namespace UnityEngine
                 if (result != null) Print("> " + line + ": " + result);
             }
             PlayerLoop.Quitting = true;
+            PlayerPrefs.Save();
             Print("--- quit ---");
         }
 
@@ -75,6 +76,10 @@ namespace UnityEngine
                 case "type":
                     if (words.Length == 0 || !int.TryParse(words[0], out int number)) return Fail("expected a field number");
                     return Type(number, rest.Substring(words[0].Length).TrimStart());
+                case "slide":
+                    if (words.Length != 2 || !int.TryParse(words[0], out int slider)
+                        || !float.TryParse(words[1], NumberStyles.Float, culture, out float value)) return Fail("expected a slider number and a value");
+                    return Slide(slider, value);
                 case "press":
                 case "hold":
                 case "release":
@@ -166,6 +171,19 @@ namespace UnityEngine
             return taken ? "typed" : "not taken";
         }
 
+        // Drags IMGUI slider #N of the last screen to the value, as a mouse drag on its thumb would.
+        static string Slide(int number, float value)
+        {
+            var target = Snapshot().FirstOrDefault(e => e.Kind == "slider" && e.Target == null && e.Field == number);
+            if (target == null) return Fail("no slider");
+            if (!target.Enabled) return Fail("slider off");
+            StandInGui.TextTaken = false;
+            StandInGui.PendingSlider = number;
+            StandInGui.PendingValue = value;
+            Frames(2);
+            return StandInGui.TextTaken ? "moved" : "not taken";
+        }
+
         static string ScreenDump()
         {
             var text = new StringBuilder("--- screen ---\n");
@@ -174,7 +192,7 @@ namespace UnityEngine
                 string shown = entry.Text.Replace("\r", "").Replace("\n", "\\n");
                 string line = entry.Kind == "button" ? "[button] " + shown
                     : entry.Kind == "field" ? "{#" + entry.Field + " " + shown + "}"
-                    : entry.Kind == "slider" ? "[slider " + shown + "]" : shown;
+                    : entry.Kind == "slider" ? (entry.Field > 0 ? "[slider #" + entry.Field + " " : "[slider ") + shown + "]" : shown;
                 text.Append(line).Append(entry.Enabled ? "" : " (off)").Append('\n');
             }
             return text.Append("--- end ---").ToString();

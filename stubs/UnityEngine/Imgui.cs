@@ -188,7 +188,7 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) =>
-            StandInGui.Slider(value);
+            StandInGui.Slider(value, leftValue, rightValue);
 
         public static void BeginGroup(Rect position) => StandInGui.PushClip(new Vector2(position.x, position.y));
         public static void EndGroup() => StandInGui.PopClip();
@@ -268,7 +268,7 @@ namespace UnityEngine
         public static float HorizontalSlider(float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] options)
         {
             StandInGui.Place(null, slider, options);
-            return StandInGui.Slider(value);
+            return StandInGui.Slider(value, leftValue, rightValue);
         }
     }
 
@@ -313,10 +313,11 @@ namespace UnityEngine
 
         internal static List<Entry> Drawn = new List<Entry>(), Shown = new List<Entry>();
         internal static string PendingClick, PendingText, NextName, FocusedName = "";
-        internal static int PendingField, PendingOrdinal;
+        internal static int PendingField, PendingOrdinal, PendingSlider;
+        internal static float? PendingValue;
         internal static bool ClickTaken, TextTaken;
         internal static Rect LastRect;
-        static int fields, scrollIndex;
+        static int fields, sliders, scrollIndex;
         static bool focusDrawn;
         static readonly Stack<Group> layout = new Stack<Group>();
         static readonly Stack<Vector2> clips = new Stack<Vector2>();
@@ -327,7 +328,7 @@ namespace UnityEngine
         internal static void Begin()
         {
             Drawn = new List<Entry>();
-            fields = scrollIndex = 0;
+            fields = sliders = scrollIndex = 0;
             focusDrawn = false;
             layout.Clear(); clips.Clear();
             layout.Push(new Group { Kind = -1, Area = new Rect(0f, 0f, Screen.width, Screen.height) });
@@ -345,6 +346,7 @@ namespace UnityEngine
             nextScrollHeights.Clear();
             Shown = Drawn;
             PendingClick = PendingText = null;
+            PendingValue = null;
             Event.current = null;
         }
 
@@ -413,10 +415,18 @@ namespace UnityEngine
             return text;
         }
 
-        internal static float Slider(float value)
+        // A slide from the console drags the thumb to that value (clamped between the slider's ends).
+        internal static float Slider(float value, float left, float right)
         {
             Control();
-            Drawn.Add(new Entry { Kind = "slider", Text = value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), Enabled = GUI.enabled });
+            int number = ++sliders;
+            if (GUI.enabled && PendingValue.HasValue && PendingSlider == number)
+            {
+                value = Mathf.Clamp(PendingValue.Value, Mathf.Min(left, right), Mathf.Max(left, right));
+                PendingValue = null;
+                TextTaken = true;
+            }
+            Drawn.Add(new Entry { Kind = "slider", Field = number, Text = value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture), Enabled = GUI.enabled });
             return value;
         }
 

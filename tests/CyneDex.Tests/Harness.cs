@@ -85,6 +85,12 @@ namespace CyneDex.Tests
             return false;
         }
 
+        public bool Quit()
+        {
+            process.StandardInput.WriteLine("quit");
+            return Exits();
+        }
+
         public void Dispose()
         {
             try

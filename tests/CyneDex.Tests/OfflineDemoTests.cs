@@ -1,0 +1,126 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace CyneDex.Tests
+{
+    public class OfflineDemoTests
+    {
+        // The offline demo, once the asking terminal takes the question.
+        static Game StartDemo()
+        {
+            var game = new Game();
+            Assert.Contains("clicked", game.Do("click Demo offline"));
+            game.WaitFor("PUNE ÎNTREBAREA");
+            return game;
+        }
+
+        static bool Enabled(string screen, string caption) => screen.Split('\n').Any(line => line.TrimEnd() == "[button] " + caption);
+
+        // The confirm caption carries the vote clock's seconds, so it is read from the screen (again if it ticked).
+        static void Confirm(Game game)
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                var caption = Regex.Match(game.Screen(), @"\[button\] (CONFIRMĂ · 3/3[^\r\n]*)").Groups[1].Value;
+                if (game.Do("click " + caption).Contains(": clicked")) return;
+            }
+            Assert.Fail("The complete ballot could not be confirmed.");
+        }
+
+        [Fact]
+        public void ATurnGoesFromQuestionToVoteRevealScoreAndTheNextHalfThenTimesOut()
+        {
+            using var game = StartDemo();
+            // A blank question is not sent.
+            game.Do("press enter");
+            Assert.Contains("QUESTION · Runda 1/3 · Jumătatea 1/2", game.WaitFor("PUNE ÎNTREBAREA"));
+            game.Do("type 1 Ce faci într-o zi liberă?");
+            game.Do("press enter");
+            Assert.Contains("Ce faci într-o zi liberă?", game.WaitFor("E RÂNDUL TĂU SĂ RĂSPUNZI"));
+            game.Do("type 1 Dorm până la prânz.");
+            game.Do("press enter");
+            // The answer clock runs out before the holograms open; card 1 is the player (human), 2 and 3 the demo's AIs.
+            Assert.Contains("Dorm până la prânz.", game.WaitFor("CONFIRMĂ · 0/3", 30));
+            game.Do("click OM");
+            game.Do("click AI #2");
+            // An incomplete ballot cannot be confirmed.
+            Assert.Matches(@"\[button\] CONFIRMĂ · 2/3[^\n]*\(off\)", game.Screen());
+            game.Do("click OM #2");
+            Confirm(game);
+            // Two right, one wrong: +1 for BLUE, and the reveal names the human and the two AIs.
+            var screen = game.WaitFor("[button] Jumătatea următoare\n", 30);
+            foreach (var text in new[] { "REVEAL · Runda 1/3 · Jumătatea 1/2", "Albastru · +1 puncte", "Albastru +1 · Roșu 0", "Dinu", "Nova", "Flint" })
+                Assert.Contains(text, screen);
+            game.Do("click Vezi tabela de probă");
+            screen = game.Screen();
+            Assert.Contains("REZULTAT FINAL", screen);
+            Assert.Contains("Radu\n+1 · 2/1 · 0", screen);
+            game.Do("click Înapoi la demo");
+            Assert.DoesNotContain("REZULTAT FINAL", game.Screen());
+            game.Do("click Jumătatea următoare");
+            // After the blackout RED asks, and the score stays.
+            screen = game.WaitFor("RED întreabă echipa adversă.");
+            Assert.Contains("QUESTION · Runda 1/3 · Jumătatea 2/2", screen);
+            Assert.Contains("Albastru +1 · Roșu 0", screen);
+            // Nobody writes: the clock runs out and the terminal says so.
+            Assert.DoesNotContain("{#1", game.WaitFor("Timp expirat · simulare vizuală.", 25));
+        }
+
+        [Fact]
+        public void CameraButtonsAndTheCrewPresentationWorkOnceTheTurnStops()
+        {
+            using var game = StartDemo();
+            var screen = game.Screen();
+            Assert.Contains("[button] Cadru general (off)", screen);
+            Assert.DoesNotContain("Viziera: HUMAN", screen);
+            game.Do("click Prezentare echipaj");
+            screen = game.Screen();
+            foreach (var caption in new[] { "Cadru general", "Urmatorul astronaut", "Blackout demo", "Camera lenta: ON", "Viziera: HUMAN", "Viziera: AI",
+                "Inchide viziera", "Nervos", "Mainile sus", "Salut", "<", ">", "CONTINUA DEMONSTRATIA" })
+                Assert.True(Enabled(screen, caption), caption);
+            Assert.Contains("Expresie: Auto", screen);
+            game.Do("click Blackout demo");
+            Assert.Contains("[button] Blackout demo (off)", game.Screen());
+            game.WaitFor("[button] Blackout demo\n", 10);
+            game.Do("click Camera lenta: ON");
+            Assert.True(Enabled(game.Screen(), "Camera lenta: OFF"));
+            foreach (var caption in new[] { "Cadru general", "Urmatorul astronaut", "Nervos", "Mainile sus", "Salut" })
+                Assert.Contains(": clicked", game.Do("click " + caption));
+            // Each preview opens the visor of the seat in focus and names it; the next preview clears the tag first.
+            foreach (var (caption, name) in new[] { ("Viziera: HUMAN", "Alex"), ("Viziera: AI", "Nova"), ("AI: i-a pacalit", "Nova"),
+                ("Masculin: a castigat", "Alex"), ("Feminin: a castigat", "Mara"), ("AI: a fost prins", "Nova"),
+                ("Masculin: a pierdut", "Alex"), ("Feminin: a pierdut", "Mara") })
+            {
+                Assert.Contains(": clicked", game.Do("click " + caption));
+                game.WaitFor(name + "\n");
+                game.WaitFor("[button] Inchide viziera\n");
+            }
+            game.Do("click Inchide viziera");
+            Assert.DoesNotContain("Mara", game.Screen());
+            // The face selector wraps both ways through "Auto" and the 20 faces.
+            game.Do("click >");
+            Assert.Contains("Neutru", game.Screen());
+            game.Do("click <");
+            game.Do("click <");
+            Assert.Contains("Scoate limba", game.Screen());
+            game.Do("click Viziera: HUMAN");
+            game.WaitFor("Alex\n");
+            Assert.DoesNotContain("[exception]", game.Transcript);
+            Assert.DoesNotContain("[warning]", game.Transcript);
+        }
+
+        [Fact]
+        public void TheTerminalsContinueButtonTakesTheDemoUpAgain()
+        {
+            using var game = StartDemo();
+            game.Do("click Prezentare echipaj");
+            Assert.Contains("PREGATIT", game.Screen());
+            Assert.Contains(": clicked", game.Do("click CONTINUA DEMONSTRATIA"));
+            var screen = game.WaitFor("PUNE ÎNTREBAREA");
+            Assert.Contains("QUESTION · Runda 1/3 · Jumătatea 1/2", screen);
+            Assert.Contains("[button] Cadru general (off)", screen);
+            Assert.DoesNotContain("Viziera: HUMAN", screen);
+        }
+    }
+}
