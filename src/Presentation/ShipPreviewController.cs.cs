@@ -126,7 +126,7 @@ namespace CyneDex.Presentation
             // allows 38 degrees down and 26 up. Mouse y is inverted so moving up looks up.
             Vector2 delta = mouse.delta.ReadValue() * 0.17f;
             seatedLookAngles.x = Mathf.Clamp(seatedLookAngles.x + delta.x, -68f, 68f);
-            seatedLookAngles.y = seatedLookAngles.y - delta.y;
+            seatedLookAngles.y = Mathf.Clamp(seatedLookAngles.y - delta.y, -38f, 26f);
         }
         void ReleaseSeatedLook()
         {
