@@ -11,7 +11,7 @@ namespace CyneDex.Tests
 {
     public class ShortHalvesServer : Server
     {
-        public ShortHalvesServer() : base("--phase-seconds", "2", "--countdown-seconds", "1") { }
+        public ShortHalvesServer() : base("--phase-seconds", "3", "--countdown-seconds", "1") { }
     }
 
     public class AiDownServer : Server

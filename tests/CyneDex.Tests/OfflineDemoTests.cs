@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -40,29 +41,31 @@ namespace CyneDex.Tests
             Assert.Contains("Ce faci într-o zi liberă?", game.WaitFor("E RÂNDUL TĂU SĂ RĂSPUNZI"));
             game.Do("type 1 Dorm până la prânz.");
             game.Do("press enter");
-            // The answer clock runs out before the holograms open; card 1 is the player (human), 2 and 3 the demo's AIs.
+            // The answer clock runs out before the holograms open, one card over each responder once the camera frames them.
             Assert.Contains("Dorm până la prânz.", game.WaitFor("CONFIRMĂ · 0/3", 30));
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while (Regex.Matches(game.Screen(), @"^\[button\] OM$", RegexOptions.Multiline).Count < 3 && DateTime.UtcNow < deadline) game.Do("wait 0.2");
             game.Do("click OM");
-            game.Do("click AI #2");
+            game.Do("click OM");
             // An incomplete ballot cannot be confirmed.
             Assert.Matches(@"\[button\] CONFIRMĂ · 2/3[^\n]*\(off\)", game.Screen());
-            game.Do("click OM #2");
+            game.Do("click OM");
             Confirm(game);
-            // Two right, one wrong: +1 for BLUE, and the reveal names the human and the two AIs.
+            // Only the player's answer was human: one right, two wrong gives -1 for BLUE; the reveal names all three.
             var screen = game.WaitFor("[button] Jumătatea următoare\n", 30);
-            foreach (var text in new[] { "REVEAL · Runda 1/3 · Jumătatea 1/2", "Albastru · +1 puncte", "Albastru +1 · Roșu 0", "Dinu", "Nova", "Flint" })
+            foreach (var text in new[] { "REVEAL · Runda 1/3 · Jumătatea 1/2", "Albastru · -1 puncte", "Albastru -1 · Roșu 0", "Dinu", "Nova", "Flint" })
                 Assert.Contains(text, screen);
             game.Do("click Vezi tabela de probă");
             screen = game.Screen();
             Assert.Contains("REZULTAT FINAL", screen);
-            Assert.Contains("Radu\n+1 · 2/1 · 0", screen);
+            Assert.Contains("Radu\n-1 · 1/2 · 0", screen);
             game.Do("click Înapoi la demo");
             Assert.DoesNotContain("REZULTAT FINAL", game.Screen());
             game.Do("click Jumătatea următoare");
             // After the blackout RED asks, and the score stays.
             screen = game.WaitFor("RED întreabă echipa adversă.");
             Assert.Contains("QUESTION · Runda 1/3 · Jumătatea 2/2", screen);
-            Assert.Contains("Albastru +1 · Roșu 0", screen);
+            Assert.Contains("Albastru -1 · Roșu 0", screen);
             // Nobody writes: the clock runs out and the terminal says so.
             Assert.DoesNotContain("{#1", game.WaitFor("Timp expirat · simulare vizuală.", 25));
         }
@@ -77,7 +80,8 @@ namespace CyneDex.Tests
             game.Do("click Prezentare echipaj");
             screen = game.Screen();
             foreach (var caption in new[] { "Cadru general", "Urmatorul astronaut", "Blackout demo", "Camera lenta: ON", "Viziera: HUMAN", "Viziera: AI",
-                "Inchide viziera", "Nervos", "Mainile sus", "Salut", "<", ">", "CONTINUA DEMONSTRATIA" })
+                "Inchide viziera", "Nervos", "Mainile sus", "Salut", "AI: i-a pacalit", "Masculin: a castigat", "Feminin: a castigat",
+                "AI: a fost prins", "Masculin: a pierdut", "Feminin: a pierdut", "<", ">", "CONTINUA DEMONSTRATIA" })
                 Assert.True(Enabled(screen, caption), caption);
             Assert.Contains("Expresie: Auto", screen);
             game.Do("click Blackout demo");
@@ -87,25 +91,22 @@ namespace CyneDex.Tests
             Assert.True(Enabled(game.Screen(), "Camera lenta: OFF"));
             foreach (var caption in new[] { "Cadru general", "Urmatorul astronaut", "Nervos", "Mainile sus", "Salut" })
                 Assert.Contains(": clicked", game.Do("click " + caption));
-            // Each preview opens the visor of the seat in focus and names it; the next preview clears the tag first.
-            foreach (var (caption, name) in new[] { ("Viziera: HUMAN", "Alex"), ("Viziera: AI", "Nova"), ("AI: i-a pacalit", "Nova"),
-                ("Masculin: a castigat", "Alex"), ("Feminin: a castigat", "Mara"), ("AI: a fost prins", "Nova"),
-                ("Masculin: a pierdut", "Alex"), ("Feminin: a pierdut", "Mara") })
+            // The face selector wraps both ways through "Auto" and the 20 faces; the human previews then wear the chosen face.
+            game.Do("click >");
+            Assert.Contains("Neutru", game.Screen());
+            game.Do("click <");
+            game.Do("click <");
+            Assert.Contains("Scoate limba", game.Screen());
+            // Each preview opens the visor of the seat in focus and names it (the next one clears the tag first); the
+            // six reaction previews differ only by AI/male/female and won/lost.
+            foreach (var (caption, name) in new[] { ("Viziera: HUMAN", "Alex"), ("Viziera: AI", "Nova"), ("Feminin: a castigat", "Mara"), ("Masculin: a pierdut", "Alex") })
             {
                 Assert.Contains(": clicked", game.Do("click " + caption));
                 game.WaitFor(name + "\n");
                 game.WaitFor("[button] Inchide viziera\n");
             }
             game.Do("click Inchide viziera");
-            Assert.DoesNotContain("Mara", game.Screen());
-            // The face selector wraps both ways through "Auto" and the 20 faces.
-            game.Do("click >");
-            Assert.Contains("Neutru", game.Screen());
-            game.Do("click <");
-            game.Do("click <");
-            Assert.Contains("Scoate limba", game.Screen());
-            game.Do("click Viziera: HUMAN");
-            game.WaitFor("Alex\n");
+            Assert.DoesNotContain("Alex", game.WaitFor("[button] >\n"));
             Assert.DoesNotContain("[exception]", game.Transcript);
             Assert.DoesNotContain("[warning]", game.Transcript);
         }

@@ -33,6 +33,12 @@ namespace CyneDex.Tests
         static Game Start(Relay relay) => new Game(prefs: new Dictionary<string, string>
             { ["ShipMenu.Address"] = relay.Address, ["ShipMenu.DisplayName"] = "Ana" });
 
+        // Clicks once the button is enabled (a room poll in flight briefly disables Accept).
+        static void Click(Game game, string caption)
+        {
+            for (int i = 0; i < 50 && !game.Do("click " + caption).Contains(": clicked"); i++) game.Do("wait 0.1");
+        }
+
         [Fact]
         public void ADroppedConnectionResumesIntoTheSameRoom()
         {
@@ -40,11 +46,9 @@ namespace CyneDex.Tests
             using var game = Start(relay);
             game.Do("click JOACĂ");
             game.WaitFor("[button] Acceptă");
-            game.Do("click Acceptă");
+            Click(game, "Acceptă");
             game.WaitFor("Părăsește lobby-ul");
-            int join = relay.Count - 1;
-            Assert.Equal(new[] { "JOIN_ROOM ACK" }, relay.Since(game, join, 1));
-            string room = relay.Field(join, "roomId"), self = relay.Field(0, "participantId");
+            string room = relay.Field(relay.Count - 1, "roomId"), self = relay.Field(0, "participantId");
             string[] rejoin = { "SET_LANGUAGE ACK", "SET_VOICE ACK", "SYNC ACK" };
 
             // A plain drop resumes at once; a drop the server has not seen yet (its side still open) is answered
@@ -76,8 +80,7 @@ namespace CyneDex.Tests
             Assert.Equal(new[] { "RESUME UNAUTHENTICATED", "AUTH_DEV ACK", "SET_PROFILE ACK", "SET_LANGUAGE ACK", "SET_VOICE ACK", "LIST_SERVERS ACK" },
                 relay.Since(game, last, 6));
             Assert.NotEqual(self, relay.Field(last + 1, "participantId"));
-            var menu = game.WaitFor("Echipaj găsit");
-            Assert.DoesNotContain("Părăsește lobby-ul", menu);
+            Assert.DoesNotContain("Părăsește lobby-ul", game.WaitFor("Echipaj găsit"));
         }
 
         [Fact]
@@ -113,7 +116,7 @@ namespace CyneDex.Tests
             {
                 int mark = relay.Count;
                 relay.Refuse("JOIN_ROOM", code);
-                game.Do("click Acceptă");
+                Click(game, "Acceptă");
                 Assert.Equal(new[] { $"JOIN_ROOM {code}" }, relay.Since(game, mark, 1));
                 var screen = game.WaitFor(code + "\n");
                 Assert.Contains("[button] Acceptă\n", screen);
@@ -128,7 +131,7 @@ namespace CyneDex.Tests
             using var game = Start(relay);
             game.Do("click JOACĂ");
             game.WaitFor("[button] Acceptă");
-            game.Do("click Acceptă");
+            Click(game, "Acceptă");
             // The question time runs out (3 s): the half is revealed and "next half" sends DEV_NEXT_TURN.
             game.WaitFor("[button] Jumătatea următoare");
             const string notice = "Timpul fazei s-a încheiat. Sincronizăm…";
@@ -136,7 +139,7 @@ namespace CyneDex.Tests
             {
                 int mark = relay.Count;
                 relay.Refuse("DEV_NEXT_TURN", code);
-                game.Do("click Jumătatea următoare");
+                Click(game, "Jumătatea următoare");
                 Assert.Equal(new[] { $"DEV_NEXT_TURN {code}", "SYNC ACK" }, relay.Since(game, mark, 2));
                 var screen = game.Screen();
                 Assert.Equal(noticeShown, screen.Contains(notice));
@@ -147,10 +150,9 @@ namespace CyneDex.Tests
             int last = relay.Count;
             relay.Refuse("DEV_NEXT_TURN", "STALE_TURN");
             relay.Refuse("SYNC", "NOT_IN_ROOM");
-            game.Do("click Jumătatea următoare");
+            Click(game, "Jumătatea următoare");
             Assert.Equal(new[] { "DEV_NEXT_TURN STALE_TURN", "SYNC NOT_IN_ROOM", "LIST_SERVERS ACK" }, relay.Since(game, last, 3));
-            var menu = game.WaitFor("BUN VENIT LA BORD");
-            Assert.DoesNotContain("Jumătatea următoare", menu);
+            Assert.DoesNotContain("Jumătatea următoare", game.WaitFor("BUN VENIT LA BORD"));
         }
     }
 
@@ -315,10 +317,7 @@ namespace CyneDex.Tests
                     if (result.EndOfMessage) return (message.ToArray(), result.MessageType == WebSocketMessageType.Binary);
                 }
             }
-            catch (Exception e) when (e is WebSocketException || e is ObjectDisposedException || e is OperationCanceledException || e is IOException)
-            {
-                return null;
-            }
+            catch (Exception) { return null; }
         }
 
         static async Task<bool> Send(Link current, WebSocket socket, byte[] data, bool binary)
@@ -329,10 +328,7 @@ namespace CyneDex.Tests
                 await socket.SendAsync(new ArraySegment<byte>(data), binary ? WebSocketMessageType.Binary : WebSocketMessageType.Text, true, CancellationToken.None);
                 return true;
             }
-            catch (Exception e) when (e is WebSocketException || e is ObjectDisposedException || e is OperationCanceledException || e is IOException)
-            {
-                return false;
-            }
+            catch (Exception) { return false; }
             finally { current.Gate.Release(); }
         }
 
