@@ -71,6 +71,35 @@ namespace CyneDex.Tests
         }
 
         [Fact]
+        public void SixHalvesEndOnTheFinalBoardAndRevanșăStartsOver()
+        {
+            using var game = StartDemo();
+            for (int half = 1; half <= 6; half++)
+            {
+                if (half > 1) { game.Do("click Jumătatea următoare"); game.WaitFor("PUNE ÎNTREBAREA"); }
+                game.Do("type 1 Întrebarea " + half);
+                game.Do("press enter");
+                game.WaitFor("E RÂNDUL TĂU SĂ RĂSPUNZI");
+                game.Do("type 1 Răspunsul " + half);
+                game.Do("press enter");
+                game.WaitFor("CONFIRMĂ · 0/3", 30);
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (Regex.Matches(game.Screen(), @"^\[button\] OM$", RegexOptions.Multiline).Count < 3 && DateTime.UtcNow < deadline) game.Do("wait 0.2");
+                for (int vote = 0; vote < 3; vote++) game.Do("click OM");
+                Confirm(game);
+                if (half < 6) game.WaitFor("[button] Jumătatea următoare\n", 30);
+            }
+            // Each half the askers got -1, so both crews end on -3.
+            var screen = game.WaitFor("REZULTAT FINAL", 30);
+            foreach (var text in new[] { "EGALITATE", "6/6 jumătăți", "[button] Revanșă" })
+                Assert.Contains(text, screen);
+            game.Do("click Revanșă");
+            screen = game.WaitFor("PUNE ÎNTREBAREA");
+            Assert.Contains("QUESTION · Runda 1/3 · Jumătatea 1/2", screen);
+            Assert.Contains("Albastru 0 · Roșu 0", screen);
+        }
+
+        [Fact]
         public void CameraButtonsAndTheCrewPresentationWorkOnceTheTurnStops()
         {
             using var game = StartDemo();
