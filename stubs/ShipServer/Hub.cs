@@ -198,8 +198,6 @@ namespace ShipServer
                     ack = new JsonObject { ["enabled"] = on };
                     return null;
                 case "LIST_SERVERS":
-                    if (!rooms.Any(r => r.Joinable))
-                        rooms.Add(new Room(this, (100001 + rooms.Count).ToString(CultureInfo.InvariantCulture)));
                     ack = new JsonObject
                     {
                         ["servers"] = Array(rooms, r => new JsonObject

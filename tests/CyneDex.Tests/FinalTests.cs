@@ -120,11 +120,19 @@ namespace CyneDex.Tests
             Assert.DoesNotContain("REZULTAT FINAL", screen);
             Assert.Contains("Albastru 0 · Roșu 0", screen);
         }
+    }
+
+    // Abandonment, on a server of its own: the finished room keeps its disconnected members.
+    public class FinalAbandonTests : IClassFixture<ShortHalvesServer>
+    {
+        readonly ShortHalvesServer server;
+
+        public FinalAbandonTests(ShortHalvesServer server) => this.server = server;
 
         [Fact]
         public void WhenATeamsHumansAllLeaveTheOtherClientWinsByAbandonment()
         {
-            using var game = Join(server, "Ana");
+            using var game = FinalTests.Join(server, "Ana");
             game.WaitFor("Părăsește lobby-ul");
             using var bob = new Peer(server.Address, "Bob");
             bob.JoinFirstRoom();

@@ -42,9 +42,10 @@ namespace CyneDex.Tests
             game.Do("type 1 Dorm până la prânz.");
             game.Do("press enter");
             // The answer clock runs out before the holograms open, one card over each responder once the camera frames them.
-            Assert.Contains("Dorm până la prânz.", game.WaitFor("CONFIRMĂ · 0/3", 30));
+            game.WaitFor("CONFIRMĂ · 0/3", 30);
             var deadline = DateTime.UtcNow.AddSeconds(10);
             while (Regex.Matches(game.Screen(), @"^\[button\] OM$", RegexOptions.Multiline).Count < 3 && DateTime.UtcNow < deadline) game.Do("wait 0.2");
+            Assert.Contains("Dorm până la prânz.", game.Screen());
             game.Do("click OM");
             game.Do("click OM");
             // An incomplete ballot cannot be confirmed.
