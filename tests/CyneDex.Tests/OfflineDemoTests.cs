@@ -29,6 +29,22 @@ namespace CyneDex.Tests
             Assert.Fail("The complete ballot could not be confirmed.");
         }
 
+        // Asks, answers and waits until the three cards (framed by the camera) take votes; returns that screen.
+        static string AskAndAnswer(Game game, string question, string answer)
+        {
+            game.Do("type 1 " + question);
+            game.Do("press enter");
+            Assert.Contains(question, game.WaitFor("E RÂNDUL TĂU SĂ RĂSPUNZI"));
+            game.Do("type 1 " + answer);
+            game.Do("press enter");
+            // The answer clock runs out before the holograms open, one card over each responder once the camera frames them.
+            game.WaitFor("CONFIRMĂ · 0/3", 30);
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            string screen;
+            while (Regex.Matches(screen = game.Screen(), @"^\[button\] OM$", RegexOptions.Multiline).Count < 3 && DateTime.UtcNow < deadline) game.Do("wait 0.2");
+            return screen;
+        }
+
         [Fact]
         public void ATurnGoesFromQuestionToVoteRevealScoreAndTheNextHalfThenTimesOut()
         {
@@ -36,16 +52,7 @@ namespace CyneDex.Tests
             // A blank question is not sent.
             game.Do("press enter");
             Assert.Contains("QUESTION · Runda 1/3 · Jumătatea 1/2", game.WaitFor("PUNE ÎNTREBAREA"));
-            game.Do("type 1 Ce faci într-o zi liberă?");
-            game.Do("press enter");
-            Assert.Contains("Ce faci într-o zi liberă?", game.WaitFor("E RÂNDUL TĂU SĂ RĂSPUNZI"));
-            game.Do("type 1 Dorm până la prânz.");
-            game.Do("press enter");
-            // The answer clock runs out before the holograms open, one card over each responder once the camera frames them.
-            game.WaitFor("CONFIRMĂ · 0/3", 30);
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while (Regex.Matches(game.Screen(), @"^\[button\] OM$", RegexOptions.Multiline).Count < 3 && DateTime.UtcNow < deadline) game.Do("wait 0.2");
-            Assert.Contains("Dorm până la prânz.", game.Screen());
+            Assert.Contains("Dorm până la prânz.", AskAndAnswer(game, "Ce faci într-o zi liberă?", "Dorm până la prânz."));
             game.Do("click OM");
             game.Do("click OM");
             // An incomplete ballot cannot be confirmed.
@@ -78,14 +85,7 @@ namespace CyneDex.Tests
             for (int half = 1; half <= 6; half++)
             {
                 if (half > 1) { game.Do("click Jumătatea următoare"); game.WaitFor("PUNE ÎNTREBAREA"); }
-                game.Do("type 1 Întrebarea " + half);
-                game.Do("press enter");
-                game.WaitFor("E RÂNDUL TĂU SĂ RĂSPUNZI");
-                game.Do("type 1 Răspunsul " + half);
-                game.Do("press enter");
-                game.WaitFor("CONFIRMĂ · 0/3", 30);
-                var deadline = DateTime.UtcNow.AddSeconds(10);
-                while (Regex.Matches(game.Screen(), @"^\[button\] OM$", RegexOptions.Multiline).Count < 3 && DateTime.UtcNow < deadline) game.Do("wait 0.2");
+                AskAndAnswer(game, "Întrebarea " + half, "Răspunsul " + half);
                 for (int vote = 0; vote < 3; vote++) game.Do("click OM");
                 Confirm(game);
                 if (half < 6) game.WaitFor("[button] Jumătatea următoare\n", 30);
