@@ -136,28 +136,23 @@ namespace UnityEngine
 
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
-        internal static void Send(Component component, string message, params object[] args)
+        internal static void Send(Component component, string message)
         {
             if (!(component is MonoBehaviour behaviour)) return;
             var type = component.GetType();
             if (!messages.TryGetValue((type, message), out var method))
             {
                 for (var t = type; method == null && t != typeof(MonoBehaviour); t = t.BaseType)
-                    method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, args.Select(a => a.GetType()).ToArray(), null);
+                    method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 messages[(type, message)] = method;
             }
             if (method == null) return;
             try
             {
-                var result = method.Invoke(component, args);
+                var result = method.Invoke(component, null);
                 if (result is IEnumerator routine) behaviour.StartCoroutine(routine);
             }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException, component); }
-        }
-
-        internal static void Broadcast(string message, params object[] args)
-        {
-            foreach (var b in Live()) if (b.enabledState) Send(b, message, args);
         }
     }
 
