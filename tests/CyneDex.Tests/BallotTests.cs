@@ -19,11 +19,11 @@ namespace CyneDex.Tests
         public void EachVoterConfirmsOwnBallotAndALateSearchWaitsForTheLobby()
         {
             // Humans alternate BLUE/RED in join order: Ana and Cid on BLUE, Bob on RED.
-            using var ana = FinalTests.Join(server, "Ana");
+            using var ana = Game.Join(server.Address, "Ana");
             ana.WaitFor("Părăsește lobby-ul");
-            using var bob = FinalTests.Join(server, "Bob");
+            using var bob = Game.Join(server.Address, "Bob");
             bob.WaitFor("Părăsește lobby-ul");
-            using var cid = FinalTests.Join(server, "Cid");
+            using var cid = Game.Join(server.Address, "Cid");
             using var dan = new Game(prefs: server.Prefs("Dan"));
             var asker = Regex.Match(ana.WaitFor("Runda 1/3"), @"\d · (Ana|Cid) · Întreabă").Groups[1].Value == "Ana" ? ana : cid;
             var other = asker == ana ? cid : ana;

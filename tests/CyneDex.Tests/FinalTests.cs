@@ -78,22 +78,12 @@ namespace CyneDex.Tests
 
         public FinalTests(ShortHalvesServer server) => this.server = server;
 
-        internal static Game Join(Server server, string name)
-        {
-            var game = new Game(prefs: server.Prefs(name));
-            game.Do("click JOACĂ");
-            // Acceptă is off while a room search is pending.
-            do game.WaitFor("[button] Acceptă\n");
-            while (!game.Do("click Acceptă").Contains("clicked"));
-            return game;
-        }
-
         const string NextHalf = "[button] Jumătatea următoare\n";
 
         [Fact]
         public void TheSixthHalfEndsOnTheFinalScoreboardAndRevanșăStartsANewMatch()
         {
-            using var game = Join(server, "Ana");
+            using var game = Game.Join(server.Address, "Ana");
             game.WaitFor("Părăsește lobby-ul");
             using var bob = new Peer(server.Address, "Bob");
             bob.JoinFirstRoom();
@@ -132,7 +122,7 @@ namespace CyneDex.Tests
         [Fact]
         public void WhenATeamsHumansAllLeaveTheOtherClientWinsByAbandonment()
         {
-            using var game = FinalTests.Join(server, "Ana");
+            using var game = Game.Join(server.Address, "Ana");
             game.WaitFor("Părăsește lobby-ul");
             using var bob = new Peer(server.Address, "Bob");
             bob.JoinFirstRoom();
@@ -155,7 +145,7 @@ namespace CyneDex.Tests
         [Fact]
         public void AnAiOutageCancelsTheHalfAndRetryBringsTheAnswers()
         {
-            using var game = FinalTests.Join(server, "Ana");
+            using var game = Game.Join(server.Address, "Ana");
             game.WaitFor("PUNE ÎNTREBAREA");
             game.Do("type 2 Ce ai visat azi?");
             game.Do("press enter");
@@ -202,7 +192,7 @@ namespace CyneDex.Tests
         [Fact]
         public void HoldingTheRightButtonTurnsTheSeatedViewWithinItsLimits()
         {
-            using var game = FinalTests.Join(server, "Ana");
+            using var game = Game.Join(server.Address, "Ana");
             game.WaitFor("PUNE ÎNTREBAREA");
             game.Do("type 2 Ce ai visat azi?");
             game.Do("press enter");

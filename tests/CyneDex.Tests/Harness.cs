@@ -61,6 +61,25 @@ namespace CyneDex.Tests
 
         public string Screen() => Do("screen");
 
+        // Clicks once the button takes it (a room poll in flight briefly disables Acceptă and the half buttons).
+        public void Click(string caption)
+        {
+            string result = "";
+            for (int i = 0; i < 50 && !(result = Do("click " + caption)).Contains(": clicked"); i++) Do("wait 0.1");
+            Assert.Contains(": clicked", result);
+        }
+
+        // A player named so, pointed at the address, who searches and accepts the room found.
+        public static Game Join(string address, string name, Action<Game> before = null)
+        {
+            var game = new Game(prefs: Server.Prefs(address, name));
+            before?.Invoke(game);
+            game.Click("JOACĂ");
+            game.WaitFor("[button] Acceptă\n");
+            game.Click("Acceptă");
+            return game;
+        }
+
         // Runs frames until the screen holds the text, then returns that screen.
         public string WaitFor(string text, int seconds = 30)
         {
@@ -142,9 +161,10 @@ namespace CyneDex.Tests
 
         public string Address => $"ws://127.0.0.1:{Port}/ws";
 
-        // Prefs that point a game at this server under a player name.
-        public Dictionary<string, string> Prefs(string name) =>
-            new Dictionary<string, string> { ["ShipMenu.Address"] = Address, ["ShipMenu.DisplayName"] = name };
+        // Prefs that point a game at this server (or another address) under a player name.
+        public Dictionary<string, string> Prefs(string name) => Prefs(Address, name);
+        public static Dictionary<string, string> Prefs(string address, string name) =>
+            new Dictionary<string, string> { ["ShipMenu.Address"] = address, ["ShipMenu.DisplayName"] = name };
 
         public void Dispose()
         {

@@ -57,7 +57,7 @@ namespace CyneDex.Tests
         [Fact]
         public void PlayRejectsABadAddressThenABlankNameAndSavesNeither()
         {
-            using var game = new Game(prefs: new Dictionary<string, string> { ["ShipMenu.Address"] = "ws://127.0.0.1:1/ws", ["ShipMenu.DisplayName"] = "Ana" });
+            using var game = new Game(prefs: Server.Prefs("ws://127.0.0.1:1/ws", "Ana"));
             var screen = After(game, "click SETĂRI", "click Conexiune", "type 1 http://127.0.0.1:1/ws", "press escape", "click JOACĂ");
             Assert.Contains("Introdu o adresă WebSocket validă (ws:// sau wss://).", screen);
             Assert.Contains("[button] JOACĂ\n", screen);

@@ -20,21 +20,9 @@ namespace CyneDex.Tests
 
     static class OnlinePlayer
     {
-        // A click can meet a frame where the button is off (a room poll in flight): try again a few frames later.
-        public static void Click(Game game, string caption)
-        {
-            string result = "";
-            for (int i = 0; i < 25 && !(result = game.Do("click " + caption)).Contains(": clicked"); i++) game.Do("wait 0.1");
-            Assert.Contains(": clicked", result);
-        }
-
         public static Game Join(string address, string name, Action<Game> before = null)
         {
-            var game = new Game(prefs: new Dictionary<string, string> { ["ShipMenu.Address"] = address, ["ShipMenu.DisplayName"] = name });
-            before?.Invoke(game);
-            Click(game, "JOACĂ");
-            game.WaitFor("[button] Acceptă");
-            Click(game, "Acceptă");
+            var game = Game.Join(address, name, before);
             game.WaitFor("Părăsește lobby-ul");
             return game;
         }
@@ -74,18 +62,18 @@ namespace CyneDex.Tests
             });
 
             // No server there: the search says so, and Escape cancels it.
-            OnlinePlayer.Click(game, "JOACĂ");
+            game.Click("JOACĂ");
             game.WaitFor("Conexiune intrerupta. Reconectare...");
             game.Do("press escape");
             Assert.Contains("[button] JOACĂ\n", game.Screen());
 
             // The server's address and a playtest code (the sign-in name), from Settings → Conexiune.
-            OnlinePlayer.Click(game, "SETĂRI");
-            OnlinePlayer.Click(game, "Conexiune");
+            game.Click("SETĂRI");
+            game.Click("Conexiune");
             game.Do("type 1 " + relay.Address);
             game.Do("type 2 Zed:42");
-            OnlinePlayer.Click(game, "Salvează și revino");
-            OnlinePlayer.Click(game, "JOACĂ");
+            game.Click("Salvează și revino");
+            game.Click("JOACĂ");
             Assert.Equal(new[] { "AUTH_DEV ACK", "SET_PROFILE ACK", "SET_LANGUAGE ACK", "SET_VOICE ACK", "LIST_SERVERS ACK" }, relay.Since(game, 0, 5));
             Assert.Equal("Zed:42", relay.Field(0, "displayName", request: true));
             Assert.Equal("Ana", relay.Field(1, "nickname", request: true));
@@ -111,13 +99,13 @@ namespace CyneDex.Tests
                 var menu = game.Screen();
                 Assert.Contains("[button] JOACĂ\n", menu);
                 Assert.DoesNotContain("Echipaj găsit", menu);
-                OnlinePlayer.Click(game, "JOACĂ");
+                game.Click("JOACĂ");
                 game.WaitFor("[button] Acceptă");
             }
 
             // Accept joins: the lobby shows the profile's nickname, not the sign-in name.
             int mark = relay.Count;
-            OnlinePlayer.Click(game, "Acceptă");
+            game.Click("Acceptă");
             Assert.Equal("JOIN_ROOM ACK", relay.Since(game, mark, 1)[0]);
             var lobby = game.WaitFor("Părăsește lobby-ul");
             Assert.Contains("Camera 100001   •   1 / 6 conectați", lobby);
@@ -144,9 +132,9 @@ namespace CyneDex.Tests
             var bob = new Game(prefs: server.Prefs("Bob"));
             try
             {
-                OnlinePlayer.Click(bob, "JOACĂ");
+                bob.Click("JOACĂ");
                 Assert.Contains("1 / 6 conectați", bob.WaitFor("[button] Acceptă"));
-                OnlinePlayer.Click(bob, "Acceptă");
+                bob.Click("Acceptă");
                 var counting = ana.WaitFor("ÎMBARCARE ÎN");
                 Assert.Contains("Camera 100001   •   2 / 6 conectați", counting);
                 Assert.Matches(new Regex("ÎMBARCARE ÎN\n0[1-8] s\n"), counting);
@@ -161,7 +149,7 @@ namespace CyneDex.Tests
             Assert.Contains("1 / 6 conectați", dropped);
             Assert.Contains("Așteptăm al doilea jucător.", dropped);
 
-            OnlinePlayer.Click(ana, "Părăsește lobby-ul");
+            ana.Click("Părăsește lobby-ul");
             var menu = ana.WaitFor("[button] JOACĂ\n");
             Assert.DoesNotContain("Lobby", menu);
         }
@@ -192,8 +180,8 @@ namespace CyneDex.Tests
             // F does nothing while the chat field has focus; folding the panel drops the focus.
             OnlinePlayer.Speak(ana);
             Assert.Contains("Ana\n[button] Mute", bob.Screen());
-            OnlinePlayer.Click(ana, "Comunicare   ▾");
-            OnlinePlayer.Click(ana, "Comunicare   ▸");
+            ana.Click("Comunicare   ▾");
+            ana.Click("Comunicare   ▸");
 
             // Holding F: Ana's microphone is live and Bob's roster marks her as speaking.
             ana.Do("hold f");
@@ -205,10 +193,10 @@ namespace CyneDex.Tests
             Assert.Contains("Ana  ●\n[button] Mute", bob.Screen());
 
             // Muted, her voice is not played (no mark); unmuted, it is again.
-            OnlinePlayer.Click(bob, "Mute");
+            bob.Click("Mute");
             OnlinePlayer.Speak(ana);
             Assert.Contains("Ana\n[button] Unmute", bob.Screen());
-            OnlinePlayer.Click(bob, "Unmute");
+            bob.Click("Unmute");
             OnlinePlayer.Speak(ana);
             Assert.Contains("Ana  ●\n[button] Mute", bob.Screen());
             Assert.Contains("Ține F ca să vorbești", ana.Screen());
@@ -226,19 +214,19 @@ namespace CyneDex.Tests
         {
             using var ana = OnlinePlayer.Join(server.Address, "Ana", game =>
             {
-                OnlinePlayer.Click(game, "SETĂRI");
-                OnlinePlayer.Click(game, "Joc");
-                OnlinePlayer.Click(game, "Text original   ▾");
-                OnlinePlayer.Click(game, "English");
-                OnlinePlayer.Click(game, "Salvează și revino");
+                game.Click("SETĂRI");
+                game.Click("Joc");
+                game.Click("Text original   ▾");
+                game.Click("English");
+                game.Click("Salvează și revino");
             });
             Assert.Equal(2, Game.ReadPrefs(ana.Data, "int")["ShipMenu.Language"].GetInt32());
             using var bob = OnlinePlayer.Join(server.Address, "Bob");
             ana.WaitFor("Pune o întrebare pentru toți cei trei adversari.");
 
-            OnlinePlayer.Click(ana, "Echipa");
+            ana.Click("Echipa");
             OnlinePlayer.Say(ana, "Doar noi");
-            OnlinePlayer.Click(ana, "Toți");
+            ana.Click("Toți");
             OnlinePlayer.Say(ana, "Pentru toti");
             var bobChat = bob.WaitFor("Ana: Pentru toti");
             Assert.DoesNotContain("Doar noi", bobChat);

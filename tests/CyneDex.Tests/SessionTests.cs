@@ -30,14 +30,7 @@ namespace CyneDex.Tests
             this.matchServer = matchServer;
         }
 
-        static Game Start(Relay relay) => new Game(prefs: new Dictionary<string, string>
-            { ["ShipMenu.Address"] = relay.Address, ["ShipMenu.DisplayName"] = "Ana" });
-
-        // Clicks once the button is enabled (a room poll in flight briefly disables Accept).
-        static void Click(Game game, string caption)
-        {
-            for (int i = 0; i < 50 && !game.Do("click " + caption).Contains(": clicked"); i++) game.Do("wait 0.1");
-        }
+        static Game Start(Relay relay) => new Game(prefs: Server.Prefs(relay.Address, "Ana"));
 
         [Fact]
         public void ADroppedConnectionResumesIntoTheSameRoom()
@@ -46,7 +39,7 @@ namespace CyneDex.Tests
             using var game = Start(relay);
             game.Do("click JOACĂ");
             game.WaitFor("[button] Acceptă");
-            Click(game, "Acceptă");
+            game.Click("Acceptă");
             game.WaitFor("Părăsește lobby-ul");
             string room = relay.Field(relay.Count - 1, "roomId"), self = relay.Field(0, "participantId");
             string[] rejoin = { "SET_LANGUAGE ACK", "SET_VOICE ACK", "SYNC ACK" };
@@ -116,7 +109,7 @@ namespace CyneDex.Tests
             {
                 int mark = relay.Count;
                 relay.Refuse("JOIN_ROOM", code);
-                Click(game, "Acceptă");
+                game.Click("Acceptă");
                 Assert.Equal(new[] { $"JOIN_ROOM {code}" }, relay.Since(game, mark, 1));
                 var screen = game.WaitFor(code + "\n");
                 Assert.Contains("[button] Acceptă\n", screen);
@@ -131,7 +124,7 @@ namespace CyneDex.Tests
             using var game = Start(relay);
             game.Do("click JOACĂ");
             game.WaitFor("[button] Acceptă");
-            Click(game, "Acceptă");
+            game.Click("Acceptă");
             // The question time runs out (3 s): the half is revealed and "next half" sends DEV_NEXT_TURN.
             game.WaitFor("[button] Jumătatea următoare");
             const string notice = "Timpul fazei s-a încheiat. Sincronizăm…";
@@ -139,7 +132,7 @@ namespace CyneDex.Tests
             {
                 int mark = relay.Count;
                 relay.Refuse("DEV_NEXT_TURN", code);
-                Click(game, "Jumătatea următoare");
+                game.Click("Jumătatea următoare");
                 Assert.Equal(new[] { $"DEV_NEXT_TURN {code}", "SYNC ACK" }, relay.Since(game, mark, 2));
                 var screen = game.Screen();
                 Assert.Equal(noticeShown, screen.Contains(notice));
@@ -150,7 +143,7 @@ namespace CyneDex.Tests
             int last = relay.Count;
             relay.Refuse("DEV_NEXT_TURN", "STALE_TURN");
             relay.Refuse("SYNC", "NOT_IN_ROOM");
-            Click(game, "Jumătatea următoare");
+            game.Click("Jumătatea următoare");
             Assert.Equal(new[] { "DEV_NEXT_TURN STALE_TURN", "SYNC NOT_IN_ROOM", "LIST_SERVERS ACK" }, relay.Since(game, last, 3));
             Assert.DoesNotContain("Jumătatea următoare", game.WaitFor("BUN VENIT LA BORD"));
         }
