@@ -28,15 +28,9 @@ namespace CyneDex.Tests
 
         public MatchFixture()
         {
-            Ana = new Game(prefs: server.Prefs("Ana"));
-            Bob = new Game(prefs: server.Prefs("Bob"));
-            Ana.Do("click JOACĂ");
-            Bob.Do("click JOACĂ");
-            Ana.WaitFor("Acceptă");
-            Ana.Do("click Acceptă");
+            Ana = Game.Join(server.Address, "Ana");
             Ana.WaitFor("Părăsește lobby-ul");
-            Bob.WaitFor("Acceptă");
-            Bob.Do("click Acceptă");
+            Bob = Game.Join(server.Address, "Bob");
         }
 
         public void Dispose()

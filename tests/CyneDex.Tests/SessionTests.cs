@@ -36,10 +36,7 @@ namespace CyneDex.Tests
         public void ADroppedConnectionResumesIntoTheSameRoom()
         {
             using var relay = new Relay(server.Address);
-            using var game = Start(relay);
-            game.Do("click JOACĂ");
-            game.WaitFor("[button] Acceptă");
-            game.Click("Acceptă");
+            using var game = Game.Join(relay.Address, "Ana");
             game.WaitFor("Părăsește lobby-ul");
             string room = relay.Field(relay.Count - 1, "roomId"), self = relay.Field(0, "participantId");
             string[] rejoin = { "SET_LANGUAGE ACK", "SET_VOICE ACK", "SYNC ACK" };
@@ -121,10 +118,7 @@ namespace CyneDex.Tests
         public void ErrorsInAMatchResyncOrLeaveTheRoom()
         {
             using var relay = new Relay(matchServer.Address);
-            using var game = Start(relay);
-            game.Do("click JOACĂ");
-            game.WaitFor("[button] Acceptă");
-            game.Click("Acceptă");
+            using var game = Game.Join(relay.Address, "Ana");
             // The question time runs out (3 s): the half is revealed and "next half" sends DEV_NEXT_TURN.
             game.WaitFor("[button] Jumătatea următoare");
             const string notice = "Timpul fazei s-a încheiat. Sincronizăm…";
