@@ -12,11 +12,14 @@ namespace ShipServer
         internal int[] Appearance;
         internal Connection Connection;
         internal Room Room;
+        internal DateTimeOffset? AwaySince;
         internal string DisplayName => Nickname ?? Name;
     }
 
     internal sealed class Hub
     {
+        // How long a player's connection may stay closed (RESUME keeps the seat) before he leaves his room.
+        internal static readonly TimeSpan Grace = TimeSpan.FromSeconds(10);
         internal static readonly string[] AppearanceFields =
             { "head", "miniSkin", "miniHair", "miniFace", "miniGlasses", "miniHat", "miniMask", "miniHairColor" };
         private static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -113,6 +116,16 @@ namespace ShipServer
                 var now = DateTimeOffset.UtcNow;
                 foreach (var room in rooms)
                 {
+                    foreach (var member in room.Members.ToList())
+                    {
+                        if (member.Connection != null) member.AwaySince = null;
+                        else if ((member.AwaySince ??= now) <= now - Grace)
+                        {
+                            // As LEAVE_ROOM: a side left with no present human loses by abandonment.
+                            member.AwaySince = null;
+                            room.Remove(member);
+                        }
+                    }
                     if (room.Tick(now)) room.Changed();
                 }
                 Flush();

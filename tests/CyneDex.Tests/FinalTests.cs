@@ -63,10 +63,7 @@ namespace CyneDex.Tests
             var servers = Request("LIST_SERVERS", new JsonObject())["payload"]["servers"].AsArray();
             var room = servers.First(s => (bool)s["joinable"] && (int)s["players"] > 0);
             Assert.Equal("ACK", (string)Request("JOIN_ROOM", new JsonObject { ["roomId"] = (string)room["roomId"] })["type"]);
-            RoomId = (string)room["roomId"];
         }
-
-        public string RoomId { get; private set; }
 
         public void Dispose() => socket.Dispose();
     }
@@ -112,7 +109,7 @@ namespace CyneDex.Tests
         }
     }
 
-    // Abandonment, on a server of its own: the finished room keeps its disconnected members.
+    // Abandonment, on a server of its own: a player whose connection stays closed leaves the room.
     public class FinalAbandonTests : IClassFixture<ShortHalvesServer>
     {
         readonly ShortHalvesServer server;
@@ -127,7 +124,8 @@ namespace CyneDex.Tests
             using var bob = new Peer(server.Address, "Bob");
             bob.JoinFirstRoom();
             game.WaitFor("Runda 1/3");
-            Assert.Equal("ACK", (string)bob.Request("LEAVE_ROOM", new JsonObject { ["roomId"] = bob.RoomId })["type"]);
+            // Bob's connection closes with no LEAVE_ROOM, as when his game quits; the grace time passes.
+            bob.Dispose();
             var screen = game.WaitFor("REZULTAT FINAL");
             Assert.Contains("YOU WIN", screen);
             Assert.Contains("Echipa albastru câștigă prin abandon.", screen);
