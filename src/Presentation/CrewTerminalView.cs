@@ -90,9 +90,17 @@ public sealed class CrewTerminalView : MonoBehaviour {
         field.textComponent=Label("Text",fieldBox,new Rect(16,12,808,160),"",27);
         var hint=Label("Hint",fieldBox,new Rect(16,12,808,160),"Scrie aici...",27);hint.color=CrewUiTheme.Muted;field.placeholder=hint;
         field.lineType=InputField.LineType.MultiLineNewline;
-        // Enter submits and Shift+Enter keeps the newline that MultiLineNewline inserts. onEndEdit
-        // also fires on focus loss, so submission needs Enter pressed this exact frame, the editor
-        // active, every layer interactable and non-blank text.
+        // MultiLineNewline turns every Enter into a newline and keeps editing, so the newline of an
+        // Enter pressed without Shift is dropped here and editing ends, which fires onEndEdit.
+        field.onValidateInput=(text,index,added)=>{
+            var keyboard=Keyboard.current;
+            if(added!='\n' || keyboard==null || keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed)return added;
+            if(!keyboard.enterKey.wasPressedThisFrame && !keyboard.numpadEnterKey.wasPressedThisFrame)return added;
+            field.DeactivateInputField();return '\0';
+        };
+        // Enter submits and Shift+Enter keeps its newline. onEndEdit also fires on focus loss, so
+        // submission needs Enter pressed this exact frame, the editor active, every layer
+        // interactable and non-blank text.
         field.onEndEdit.AddListener(_=>{
             var keyboard=Keyboard.current;
             if(keyboard==null || keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed)return;

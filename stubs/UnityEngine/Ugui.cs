@@ -220,6 +220,7 @@ namespace UnityEngine.UI
         public enum LineType { MultiLineNewline = 2 }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SubmitEvent : UnityEvent<string> { }
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
         string value = "";
         int limit;
@@ -228,6 +229,7 @@ namespace UnityEngine.UI
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public LineType lineType { get; set; }
+        public OnValidateInput onValidateInput { get; set; }
         public Color caretColor { get; set; } = new Color(50f / 255f, 50f / 255f, 50f / 255f);
         public bool customCaretColor { get; set; }
         public bool isFocused => StandInUi.Focused == this;
@@ -260,6 +262,15 @@ namespace UnityEngine.UI
             if (!isFocused) return;
             StandInUi.Focused = null;
             onEndEdit.Invoke(value);
+        }
+
+        // Enter adds a newline to a MultiLineNewline field, through onValidateInput ('\0' drops it), and editing
+        // goes on; in any other line type Enter ends editing.
+        internal void StandInEnter()
+        {
+            if (lineType != LineType.MultiLineNewline) { DeactivateInputField(); return; }
+            char added = onValidateInput != null ? onValidateInput(value, value.Length, '\n') : '\n';
+            if (added != '\0') text = value + added;
         }
 
         internal override void StandInDisable() => DeactivateInputField();
@@ -355,8 +366,9 @@ namespace UnityEngine.UI
                 field.text = PendingText;
             });
             var keyboard = Keyboard.current;
-            if (Focused != null && (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame || keyboard.escapeKey.wasPressedThisFrame))
-                Run(Deselect);
+            if (Focused != null && keyboard.escapeKey.wasPressedThisFrame) Run(Deselect);
+            else if (Focused != null && (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame))
+                Run(Focused.StandInEnter);
         }
 
         static void Run(Action action)

@@ -94,6 +94,11 @@ namespace CyneDex.Tests
             Assert.Contains("typed", bob.Do("type 2 Ce ai visat azi-noapte?"));
             Assert.Contains("[button] TRIMITE · ENTER", bob.Screen());
             Assert.DoesNotContain("TRIMITE · ENTER (off)", bob.Screen());
+            // Shift+Enter keeps a newline in the draft; Enter alone sends it.
+            bob.Do("hold leftShift");
+            bob.Do("press enter");
+            bob.Do("release leftShift");
+            Assert.Contains("{#2 Ce ai visat azi-noapte?\\n}", bob.Screen());
             bob.Do("press enter");
             Assert.Contains("Ce ai visat azi-noapte?", ana.WaitFor("E RÂNDUL TĂU SĂ RĂSPUNZI"));
         }
