@@ -1251,7 +1251,9 @@ namespace CyneDex.Online
                 };
             }
             if (!session.Ready) return session.Status;
-            RoomListing candidate = session.Servers.FirstOrDefault();
+            // The joinable room the prompt offers comes first, so the status never contradicts it.
+            RoomListing candidate = session.Servers.FirstOrDefault(entry => entry.joinable)
+                ?? session.Servers.FirstOrDefault();
             if (candidate == null) return "Se caută o cameră disponibilă.";
             if (candidate.joinable) return "Cameră disponibilă.";
             // A room outside LOBBY and COUNTDOWN is in a match; with zero players it is reported
