@@ -241,6 +241,8 @@ namespace CyneDex.Presentation
         }
         IEnumerator HideArtVisor()
         {
+            // One frame first, so the caller has stored this handle before it is cleared below.
+            yield return null;
             HelmetRevealView view = seats[artSeat].GetComponent<HelmetRevealView>();
             if (view != null) yield return view.Conceal();
             artReveal = null;
