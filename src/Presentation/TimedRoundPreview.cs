@@ -89,7 +89,7 @@ namespace CyneDex.Presentation
                 // Resync restamps only the server time and keeps the deadline, so the countdown
                 // carries on unchanged.
                 if(key.digit4Key.wasPressedThisFrame&&phase is "QUESTION" or "ANSWER"){snapshot.serverTime=DateTimeOffset.UtcNow.ToString("O");clock.Apply(snapshot,Now);notice="SYNC simulat · termenul și răspunsul trimis sunt păstrate";}
-                if(key.digit5Key.wasPressedThisFrame){Scenario(2);notice="Reset în ANSWER simulat · termen nou, răspunsurile vechi eliminate";}
+                if(key.digit5Key.wasPressedThisFrame){Scenario(1);notice="Reset în ANSWER simulat · termen nou, răspunsurile vechi eliminate";}
             }
             // The transitioning flag keeps this from firing again on every frame while the
             // expired-question coroutine runs.
@@ -105,8 +105,10 @@ namespace CyneDex.Presentation
         {
             transitioning=true; notice="Întrebarea nu a fost trimisă · Albastru −1 punct (simulare)"; terminal.Waiting(notice); yield return new WaitForSecondsRealtime(2f);
             // The handle is cleared before the reshuffle because Scenario(1) inside it would
-            // otherwise stop the coroutine that is running it.
-            animation=null; yield return ship.Reshuffle(()=>Scenario(1)); notice="Jumătate nouă · remapare simulată"; transitioning=false;
+            // otherwise stop the coroutine that is running it. A scenario chosen meanwhile clears
+            // transitioning, so the remap then keeps it, and the closing notice is set only while
+            // the remap's own Scenario(1) is the latest.
+            animation=null; int remapped=-1; yield return ship.Reshuffle(()=>{if(transitioning){Scenario(1);remapped=sequence;}}); if(sequence==remapped)notice="Jumătate nouă · remapare simulată"; transitioning=false;
         }
         /// <summary>
         /// Seats are matched to respondents by their index in the fixture, so the seat order from
@@ -157,7 +159,7 @@ namespace CyneDex.Presentation
                 float w=Mathf.Min(350,Screen.width*.29f); GUILayout.BeginArea(new Rect(12,Screen.height-154,w,148),GUI.skin.box);
                 GUILayout.Label(notice); GUILayout.Label("1 Răspuns · 2 Întrebare expirată · 3 Om absent"); GUILayout.Label("4 SYNC · 5 Reset · 6 AI timeout · 7 Vot");
                 GUILayout.BeginHorizontal(); if(GUILayout.Button("Răspuns + timer"))Scenario(1); if(GUILayout.Button("Om absent"))Scenario(3); if(GUILayout.Button("Vot"))Scenario(7); GUILayout.EndHorizontal();
-                GUILayout.BeginHorizontal(); if(GUILayout.Button("Întrebare"))Scenario(2); if(GUILayout.Button("SYNC")&&phase is "QUESTION" or "ANSWER"){snapshot.serverTime=DateTimeOffset.UtcNow.ToString("O");clock.Apply(snapshot,Now);notice="SYNC simulat · countdown păstrat";} if(GUILayout.Button("Reset"))Scenario(2); GUILayout.EndHorizontal(); GUILayout.EndArea();
+                GUILayout.BeginHorizontal(); if(GUILayout.Button("Întrebare"))Scenario(2); if(GUILayout.Button("SYNC")&&phase is "QUESTION" or "ANSWER"){snapshot.serverTime=DateTimeOffset.UtcNow.ToString("O");clock.Apply(snapshot,Now);notice="SYNC simulat · countdown păstrat";} if(GUILayout.Button("Reset"))Scenario(1); GUILayout.EndHorizontal(); GUILayout.EndArea();
             }
         }
     }
