@@ -93,18 +93,14 @@ public sealed class CrewTerminalView : MonoBehaviour {
         // MultiLineNewline turns every Enter into a newline and keeps editing, so the newline of an
         // Enter pressed without Shift is dropped here and editing ends, which fires onEndEdit.
         field.onValidateInput=(text,index,added)=>{
-            var keyboard=Keyboard.current;
-            if(added!='\n' || keyboard==null || keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed)return added;
-            if(!keyboard.enterKey.wasPressedThisFrame && !keyboard.numpadEnterKey.wasPressedThisFrame)return added;
+            if(added!='\n' || !PlainEnter())return added;
             field.DeactivateInputField();return '\0';
         };
         // Enter submits and Shift+Enter keeps its newline. onEndEdit also fires on focus loss, so
         // submission needs Enter pressed this exact frame, the editor active, every layer
         // interactable and non-blank text.
         field.onEndEdit.AddListener(_=>{
-            var keyboard=Keyboard.current;
-            if(keyboard==null || keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed)return;
-            if(!keyboard.enterKey.wasPressedThisFrame && !keyboard.numpadEnterKey.wasPressedThisFrame)return;
+            if(!PlainEnter())return;
             if(editing && interaction.interactable && field.interactable && first.interactable && !string.IsNullOrWhiteSpace(field.text))first.onClick.Invoke();
         });
         field.customCaretColor=true;field.caretColor=CrewUiTheme.Accent;
@@ -190,6 +186,14 @@ public sealed class CrewTerminalView : MonoBehaviour {
         // Editing is set only after the reset, and focus is delayed 0.15 seconds before the field
         // is activated.
         editing=true;first.interactable=false;StartCoroutine(FocusInput());}
+    /// <summary>
+    /// Enter or numpad Enter pressed this frame with neither Shift key held.
+    /// </summary>
+    static bool PlainEnter(){
+        var keyboard=Keyboard.current;
+        if(keyboard==null || keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed)return false;
+        return keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame;
+    }
     System.Collections.IEnumerator FocusInput(){yield return new WaitForSeconds(.15f);field.ActivateInputField();}
     public void Voting(string question,string answer){ReadOnly("VOTEAZĂ OM / AI","INTREBARE\n"+question+"\n\nRASPUNS\n"+answer);Buttons("OM",()=>HumanRequested?.Invoke(),"AI",()=>AIRequested?.Invoke());}
     internal void Ballot(string turnId,string question,RespondentAnswer[] responses,string[] names,VoteChoice[] ownVotes,bool eligible){
