@@ -64,7 +64,7 @@ namespace CyneDex.Online
                     {
                         // Only 679-byte frames are accepted; other sizes, or frames
                         // for a fallen-behind consumer, are dropped rather than queued.
-                        if (message.Length == 679 && Events.Count < 96)
+                        if (message.Length == VoiceWire.IncomingSize && Events.Count < 96)
                         {
                             Events.Enqueue((Kind.Voice, null, message.ToArray()));
                         }

@@ -352,8 +352,8 @@ namespace CyneDex.Online
         /// An incoming frame is 23 header bytes, 16 sender bytes and 640 PCM bytes, 679 in all.
         /// Outgoing frames carry no sender bytes.
         /// </summary>
-        internal const int Rate = 16_000, Samples = 320, IncomingSize = 39 + Samples * 2;
-        private const int Header = 7 + 16;
+        internal const int Rate = 16_000, Samples = 320, IncomingSize = HeaderSize + SenderBytes + Samples * 2;
+        private const int HeaderSize = 7 + 16;
         private const int SenderBytes = 16;
 
         internal static bool TryHeader(string room, string match, out byte[] header)
@@ -361,7 +361,7 @@ namespace CyneDex.Online
             header = null;
             // The room must be exactly six ASCII digits.
             if (room is not { Length: 6 }) return false;
-            byte[] value = new byte[Header];
+            byte[] value = new byte[HeaderSize];
             value[0] = 1;
             for (int i = 0; i < 6; i++)
             {
@@ -382,15 +382,15 @@ namespace CyneDex.Online
 
         internal static byte[] Encode(byte[] header, float[] pcm)
         {
-            byte[] data = new byte[23 + Samples * 2];
-            Buffer.BlockCopy(header, 0, data, 0, Header);
+            byte[] data = new byte[HeaderSize + Samples * 2];
+            Buffer.BlockCopy(header, 0, data, 0, HeaderSize);
             for (int i = 0; i < Samples; i++)
             {
                 // Input is clamped to [-1, 1] and scaled asymmetrically so -1 maps to -32768 and 1
                 // to 32767. For example, 0.5 becomes 16384. Samples are little-endian.
                 int sample = (int)Math.Round(Math.Max(-1f, Math.Min(1f, pcm[i])) * (pcm[i] < 0 ? 32768 : 32767));
-                data[Header + i * 2] = (byte)sample;
-                data[Header + i * 2 + 1] = (byte)(sample >> 8);
+                data[HeaderSize + i * 2] = (byte)sample;
+                data[HeaderSize + i * 2 + 1] = (byte)(sample >> 8);
             }
             return data;
         }
@@ -400,12 +400,12 @@ namespace CyneDex.Online
             sender = null;
             // Frames of any other length, or from another room or match, are dropped.
             if (header == null || data is not { Length: IncomingSize }) return false;
-            for (int i = 0; i < Header; i++) if (data[i] != header[i]) return false;
+            for (int i = 0; i < HeaderSize; i++) if (data[i] != header[i]) return false;
             // The sender bytes are read in the same text order used by TryHeader.
-            sender = Guid.ParseExact(BitConverter.ToString(data, Header, SenderBytes).Replace("-", ""), "N").ToString();
+            sender = Guid.ParseExact(BitConverter.ToString(data, HeaderSize, SenderBytes).Replace("-", ""), "N").ToString();
             for (int i = 0; i < Samples; i++)
             {
-                int offset = 39 + i * 2;
+                int offset = HeaderSize + SenderBytes + i * 2;
                 pcm[i] = (short)(data[offset] | data[offset + 1] << 8) / 32768f;
             }
             return true;
