@@ -6,14 +6,14 @@ using UnityEngine;
 namespace CyneDex.Online
 {
     /// Crew chat and private-channel lifetime, independent of the legacy terminal UI.
-    internal sealed class ShipCommunication : System.IDisposable
+    internal sealed class ShipCommunication : IDisposable
     {
         private const string InputName = "Crew chat message";
         private readonly ShipVoice voice;
         private ShipSession session;
         private readonly Queue<WirePayload> messages = new();
         private readonly HashSet<string> messageIds = new();
-        private readonly float[] decodedVoice = new float[320];
+        private readonly float[] decodedVoice = new float[VoiceWire.Samples];
         private string roomId, matchId, turnId, draft = "";
         private Vector2 scroll;
         private bool typing, clearFocus, teamTab = false, expanded = true, voteLayout, beforeVoteExpanded;
@@ -181,21 +181,21 @@ namespace CyneDex.Online
             string selfId = session.ParticipantId;
             // During a match, list only the human members of the own team.
             // Before a match, remain exactly the room presence.
-            bool team = !string.IsNullOrEmpty(room.matchId) && match != null;
-            if (team)
+            bool inMatch = !string.IsNullOrEmpty(room.matchId) && match != null;
+            if (inMatch)
             {
                 selfId = match.selfId;
                 var roster = match.participants ?? Array.Empty<CrewMember>();
                 // A participant with no team, or one missing from the roster, sees an empty list
                 // rather than all players.
-                var team_ = roster.FirstOrDefault(p => p.participantId == selfId)?.team;
-                people = string.IsNullOrEmpty(team_) ? Array.Empty<CrewMember>() : roster.Where(p => p.team == team_ && p.identity == "HUMAN").ToArray();
+                var ownTeam = roster.FirstOrDefault(p => p.participantId == selfId)?.team;
+                people = string.IsNullOrEmpty(ownTeam) ? Array.Empty<CrewMember>() : roster.Where(p => p.team == ownTeam && p.identity == "HUMAN").ToArray();
             }
             foreach (var person in people)
             {
                 // Connection is checked only before a match, so teammates who drop out stay listed
                 // during a match.
-                if (!team && !person.connected || string.IsNullOrEmpty(person.participantId)) continue;
+                if (!inMatch && !person.connected || string.IsNullOrEmpty(person.participantId)) continue;
                 bool self = person.participantId == selfId;
                 GUILayout.BeginHorizontal();
                 GUILayout.Label(person.displayName + (voice.IsSpeaking(person.participantId) || (self && voice.Recording) ? "  ●" : "") + (self ? " (tu)" : ""));

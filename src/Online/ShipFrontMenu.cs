@@ -127,16 +127,16 @@ namespace CyneDex.Online
                     Time.unscaledTime * 0.35f, 1));
             // Settings, character, exit and offline are locked while a search runs.
             GUI.enabled = oldState && !modal && !searching;
-            float sw = Mathf.Min(224 * scale, Screen.width * 0.28f);
-            Rect settingsButton = new Rect(Screen.width - m - sw, m, sw, 43 * scale);
+            float sideButtonWidth = Mathf.Min(224 * scale, Screen.width * 0.28f);
+            Rect settingsButton = new Rect(Screen.width - m - sideButtonWidth, m, sideButtonWidth, 43 * scale);
             Rect characterButton = new Rect(settingsButton.x,
-                settingsButton.yMax + 7 * scale, sw, settingsButton.height);
+                settingsButton.yMax + 7 * scale, sideButtonWidth, settingsButton.height);
             if (MenuButton(settingsButton, "SETĂRI", button)) action = Action.Settings;
             CrewUiTheme.Icon(new Rect(settingsButton.x + 14 * scale,
                 settingsButton.y + 12 * scale, 18 * scale, 18 * scale), "settings");
             if (MenuButton(characterButton, "PERSONAJ", button)) action = Action.Character;
             Rect exitButton = new Rect(characterButton.x,
-                characterButton.yMax + 7 * scale, sw, settingsButton.height);
+                characterButton.yMax + 7 * scale, sideButtonWidth, settingsButton.height);
             if (MenuButton(exitButton, "IEȘIRE", button)) action = Action.Exit;
             CrewUiTheme.Icon(new Rect(exitButton.x + 14 * scale,
                 exitButton.y + 12 * scale, 18 * scale, 18 * scale), "exit");
@@ -166,11 +166,11 @@ namespace CyneDex.Online
                 // Width fills the gap between the party card and its mirrored margin, kept within
                 // 180–500. At 1280 wide and scale 1 the card is 330, so the gap is 1280 − 2·368 =
                 // 544, capped to 500.
-                float warningWidth = Mathf.Max(180,
+                float statusWidth = Mathf.Max(180,
                     Mathf.Min(500, Screen.width - 2 * (m + cardW + 8)));
                 GUIStyle statusText = new GUIStyle(body) { alignment = TextAnchor.LowerCenter };
-                GUI.Label(new Rect((Screen.width - warningWidth) / 2,
-                    launch.y - 69, warningWidth, 62), status, statusText);
+                GUI.Label(new Rect((Screen.width - statusWidth) / 2,
+                    launch.y - 69, statusWidth, 62), status, statusText);
             }
             return action;
         }
@@ -178,17 +178,17 @@ namespace CyneDex.Online
         private void DrawTip(Rect card, float scale)
         {
             float width = card.width;
-            (string Title, string Text) = Tips[tipIndex];
+            (string heading, string text) = Tips[tipIndex];
             GUI.Box(card, GUIContent.none, panel);
             float pad = 12 * scale;
             GUI.Label(new Rect(card.x + pad, card.y + 8 * scale, width - pad * 2, 21 * scale),
                 "GHID DE BORD   " + (tipIndex + 1) + "/" + Tips.Length, subtitle);
             GUI.Label(new Rect(card.x + pad, card.y + 30 * scale, width - pad * 2, 22 * scale),
-                Title, new GUIStyle(body) { fontStyle = FontStyle.Bold });
+                heading, new GUIStyle(body) { fontStyle = FontStyle.Bold });
             GUIStyle tipText = new GUIStyle(body)
             { fontSize = Mathf.Clamp(Mathf.RoundToInt(14 * scale), 11, 17) };
             GUI.Label(new Rect(card.x + pad, card.y + 54 * scale, width - pad * 2, 70 * scale),
-                Text, tipText);
+                text, tipText);
             Rect next = new Rect(card.xMax - pad - 32 * scale, card.yMax - 30 * scale,
                 32 * scale, 22 * scale);
             if (MenuButton(new Rect(next.x - 38 * scale, next.y, next.width, next.height),
