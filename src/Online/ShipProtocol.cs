@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Net.WebSockets;
-using System.Collections.Concurrent;
 using UnityEngine;
-using Application = UnityEngine.Application;
-using Debug = UnityEngine.Debug;
-using Random = UnityEngine.Random;
 using CyneDex.Presentation;
 
 namespace CyneDex.Online

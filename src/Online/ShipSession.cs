@@ -1,11 +1,5 @@
 using System;
-using System.Collections.Concurrent;
-using System.Net.WebSockets;
 using UnityEngine;
-using Application = UnityEngine.Application;
-using Debug = UnityEngine.Debug;
-using Random = UnityEngine.Random;
-using CyneDex.Presentation;
 
 namespace CyneDex.Online
 {
@@ -75,7 +69,7 @@ namespace CyneDex.Online
                 socket = new ShipSocket(address);
             while (socket != null && socket.Events.TryDequeue(out var ev))
             {
-                switch (ev.Item1)
+                switch (ev.kind)
                 {
                     case ShipSocket.Kind.Connected:
                         // With no token the session signs in afresh; with one it resumes, keeping
@@ -86,12 +80,12 @@ namespace CyneDex.Online
                             Send("RESUME", new TokenPayload { token = token });
                         break;
                     case ShipSocket.Kind.Text:
-                        Process(ev.Item2);
+                        Process(ev.text);
                         break;
                     case ShipSocket.Kind.Voice:
                         if (VoiceReady && VoiceReceived != null)
                         {
-                            VoiceReceived(ev.Item3);
+                            VoiceReceived(ev.voice);
                         }
                         break;
                     case ShipSocket.Kind.Disconnected:

@@ -4,11 +4,6 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using UnityEngine;
-using Application = UnityEngine.Application;
-using Debug = UnityEngine.Debug;
-using Random = UnityEngine.Random;
-using CyneDex.Presentation;
 
 namespace CyneDex.Online
 {
