@@ -15,7 +15,7 @@ namespace CyneDex.Presentation
         AudioClip ready, sent, vote, reveal, down, up;
         AudioClip menuClick, gameClick, matchFound, aiHappy, aiSad;
         AudioSource suspense; AudioClip[] femaleWin, femaleLoss, maleWin, maleLoss; float duck = 1;
-        float musicVolume, ambientVolume, effectsVolume; bool revealFocus; bool settings;
+        float musicVolume, ambientVolume, effectsVolume; bool revealFocus; bool settingsOpen;
         public float MusicVolume => musicVolume;
         public float AmbientVolume => ambientVolume;
         public float EffectsVolume => effectsVolume;
@@ -152,12 +152,12 @@ namespace CyneDex.Presentation
                 // panel is hidden.
                 if (!ShowQuickControls) return;
                 float x = Mathf.Max(8, Screen.width - 230);
-                if (GUI.Button(new Rect(x, 15, 215, 28), settings ? "Închide audio" : "Audio / volum", CrewUiTheme.Button(false, 14)))
+                if (GUI.Button(new Rect(x, 15, 215, 28), settingsOpen ? "Închide audio" : "Audio / volum", CrewUiTheme.Button(false, 14)))
                 {
                     MenuClick();
-                    settings = !settings;
+                    settingsOpen = !settingsOpen;
                 }
-                if (!settings) return;
+                if (!settingsOpen) return;
                 GUI.Box(new Rect(x, 48, 215, 176), GUIContent.none);
                 GUI.Label(new Rect(x + 12, 58, 190, 20), "Sunetele navei", CrewUiTheme.Text(14, true));
                 float newMusic = Slider(x, 78, "Muzica", musicVolume);
@@ -209,8 +209,8 @@ namespace CyneDex.Presentation
         AmbientMode previousAmbientMode; Color previousAmbientLight; float previousReflectionIntensity; bool visible;
         public ShipEmergencyStage()
         {
-            scene = SceneManager.CreateScene("Emergency stage · menu"); var r = new GameObject("Emergency stage");
-            SceneManager.MoveGameObjectToScene(r, scene); Root = r.transform; Root.position = Origin;
+            scene = SceneManager.CreateScene("Emergency stage · menu"); var stageRoot = new GameObject("Emergency stage");
+            SceneManager.MoveGameObjectToScene(stageRoot, scene); Root = stageRoot.transform; Root.position = Origin;
             var floor = Material(new Color(.033f, .038f, .046f), .24f); var wall = Material(new Color(.012f,.015f,.019f), .08f);
             // The lens relies on the emission keyword being on, or the _EmissionColor values set
             // later would have no visible effect.
@@ -257,8 +257,8 @@ namespace CyneDex.Presentation
             float swing = .54f + .46f * Mathf.Cos((elapsed - 1.95f) * Mathf.PI * 2f / 4.8f);
             // The result runs from 0.09 while dark up to 1.0 at its peak; once fully faded in it
             // never drops below 0.42 + 0.58 × 0.08 ≈ 0.47.
-            float s = Mathf.Lerp(.09f, .42f + .58f * swing, fade);
-            spot.intensity = 8.5f * s; faceFill.intensity = 1.9f * s; lens.SetColor("_EmissionColor", new Color(.78f,.85f,.95f) * s);
+            float brightness = Mathf.Lerp(.09f, .42f + .58f * swing, fade);
+            spot.intensity = 8.5f * brightness; faceFill.intensity = 1.9f * brightness; lens.SetColor("_EmissionColor", new Color(.78f,.85f,.95f) * brightness);
         }
         public void Hide()
         {
@@ -331,8 +331,7 @@ namespace CyneDex.Presentation
             root.SetActive(true);
             subject = new GameObject("Static saved face");
             subject.transform.SetParent(root.transform, false);
-            AvatarAppearance profile = appearance;
-            GameObject made = CuteMiniPortrait.Create(subject.transform, profile, new Bounds(), false);
+            GameObject made = CuteMiniPortrait.Create(subject.transform, appearance, new Bounds(), false);
             if (made == null)
             {
                 Debug.LogWarning("Profile portrait could not load Cute Mini assets.", this);

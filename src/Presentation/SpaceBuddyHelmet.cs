@@ -43,9 +43,9 @@ namespace CyneDex.Presentation
             GameObject custom;
             if (appearance.useJalvaza)
             {
-                if (!AvatarPortrait.TryCreate(portrait.transform, appearance, out AvatarPortrait pose))
+                if (!AvatarPortrait.TryCreate(portrait.transform, appearance, out AvatarPortrait avatarPortrait))
                     return false;
-                custom = pose.gameObject;
+                custom = avatarPortrait.gameObject;
             }
             else
             {
@@ -213,9 +213,9 @@ namespace CyneDex.Presentation
                     {
                         // One glass material for each submesh slot, so the slot count matches the
                         // original.
-                        var materials = new Material[opaqueVisorMaterials[i].Length];
-                        for (int p = 0; p < materials.Length; p++) materials[p] = raisedGlass;
-                        renderer.sharedMaterials = materials; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                        var slotMaterials = new Material[opaqueVisorMaterials[i].Length];
+                        for (int p = 0; p < slotMaterials.Length; p++) slotMaterials[p] = raisedGlass;
+                        renderer.sharedMaterials = slotMaterials; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     }
                     else { renderer.sharedMaterials = opaqueVisorMaterials[i]; renderer.shadowCastingMode = opaqueVisorShadows[i]; }
                 }

@@ -262,7 +262,7 @@ namespace CyneDex.Presentation
             new Color(0.610f, 0.270f, 0.490f),        // Rose
             new Color(0.190f, 0.530f, 0.710f)         // Blue
         };
-        readonly static Color[] Skin =
+        readonly static Color[] SkinColors =
         {
             new Color(1.000f, 0.940f, 0.880f), Color.white,
             new Color(0.870f, 0.710f, 0.600f), new Color(0.690f, 0.490f, 0.380f), new Color(0.470f, 0.310f, 0.240f)
@@ -307,7 +307,7 @@ namespace CyneDex.Presentation
             var oxygenInstance = oxygenMask ? Object.Instantiate(oxygenMask, root.transform, false) : null;
 
             var skin = new MaterialPropertyBlock();
-            skin.SetColor("_BaseColor", Skin[Mathf.Clamp(appearance.miniSkin, 0, Skin.Length - 1)]);
+            skin.SetColor("_BaseColor", SkinColors[Mathf.Clamp(appearance.miniSkin, 0, SkinColors.Length - 1)]);
             // The portrait is parented before fitting because Fit measures the accessories through
             // world matrices relative to the helmet.
             root.transform.SetParent(parent, false);
