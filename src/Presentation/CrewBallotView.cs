@@ -83,14 +83,14 @@ namespace CyneDex.Presentation
             // Any response count other than three is ignored and the previous ballot stays on
             // screen.
             if (responses is not { Length: 3 }) return;
-            var ids = ShipBallotRules.Targets(responses);
+            var targets = ShipBallotRules.Targets(responses);
             // Choices reset only on a new turn or a changed target set, so repeated Show calls
             // during one turn keep the marks already made.
             if (turn != turnId || choices == null ||
-                !ids.Select(r => r.respondentId).SequenceEqual(choices.Select(v => v.respondentId)))
+                !targets.Select(r => r.respondentId).SequenceEqual(choices.Select(v => v.respondentId)))
             {
                 turn = turnId;
-                choices = ids.Select(r => new VoteChoice { respondentId = r.respondentId }).ToArray();
+                choices = targets.Select(r => new VoteChoice { respondentId = r.respondentId }).ToArray();
                 // Jump back to the top for a fresh ballot.
                 GetComponent<ScrollRect>().verticalNormalizedPosition = 1;
             }

@@ -7,7 +7,7 @@ namespace CyneDex.Presentation
         private Transform head;
         private Transform badge;
         private SpaceBuddySeatedIdle idle;
-        private Material ink;
+        private Material badgeMaterial;
         private Mesh mesh;
         private MeshFilter filter;
         private TextMesh symbol;
@@ -20,8 +20,8 @@ namespace CyneDex.Presentation
             badge = new GameObject("Crew reaction hologram").transform;
             badge.SetParent(transform, false);
             filter = badge.gameObject.AddComponent<MeshFilter>();
-            ink = ShipRuntimeMaterials.CreateUnlit();
-            badge.gameObject.AddComponent<MeshRenderer>().sharedMaterial = ink;
+            badgeMaterial = ShipRuntimeMaterials.CreateUnlit();
+            badge.gameObject.AddComponent<MeshRenderer>().sharedMaterial = badgeMaterial;
             var textObject = new GameObject("Expression");
             textObject.transform.SetParent(badge, false);
             textObject.transform.localPosition = new Vector3(0f, 0f, -0.1f);
@@ -83,10 +83,10 @@ namespace CyneDex.Presentation
             mesh.RecalculateNormals();
             mesh.RecalculateBounds();
             filter.sharedMesh = mesh;
-            ink.SetColor("_BaseColor", value == CrewActivity.Angry
+            badgeMaterial.SetColor("_BaseColor", value == CrewActivity.Angry
                 ? new Color(1.00f, 0.22f, 0.05f, 1f) : new Color(1.00f, 0.77f, 0.16f, 1f));
             // Culling off keeps the flat fan visible from either side.
-            ink.SetFloat("_Cull", 0f);
+            badgeMaterial.SetFloat("_Cull", 0f);
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace CyneDex.Presentation
         private void OnDestroy()
         {
             if (mesh != null) Destroy(mesh);
-            if (ink != null) Destroy(ink);
+            if (badgeMaterial != null) Destroy(badgeMaterial);
         }
     }
 }

@@ -32,18 +32,18 @@ namespace CyneDex.Presentation
             {
                 if (openedIds.Contains(result.respondentId)) continue;
                 var seat = findSeat(result.respondentId); if (seat == null) continue;
-                var head = seat.GetComponent<HelmetRevealView>() ?? seat.gameObject.AddComponent<HelmetRevealView>();
+                var view = seat.GetComponent<HelmetRevealView>() ?? seat.gameObject.AddComponent<HelmetRevealView>();
                 if (result.identity == "HUMAN")
                 {
                     var portrait = result.appearance?.ForReveal() ?? AvatarAppearance.DefaultMini;
                     // Portrait face reflects whether the human was identified.
                     portrait.miniFace = result.identified ? 13 : 7;
-                    head.SetPortrait(portrait);
+                    view.SetPortrait(portrait);
                 }
                 // Every started Open decrements animations when done; the wait below depends on
                 // this pairing.
-                opened.Add(head); openedIds.Add(result.respondentId); animations++;
-                StartCoroutine(Open(head, result));
+                opened.Add(view); openedIds.Add(result.respondentId); animations++;
+                StartCoroutine(Open(view, result));
             }
             while (animations > 0) yield return null;
             foreach (var result in results)
@@ -60,9 +60,9 @@ namespace CyneDex.Presentation
                 // Timed-out respondents get no reaction or outcome.
                 if (result.timedOut) continue;
                 var rejected = !result.identified;
-                var idle = findSeat(result.respondentId)?.GetComponent<SpaceBuddySeatPreview>();
-                idle?.Helmet?.SetAiOutcome(!rejected);
-                idle?.Idle?.SetActivity(rejected
+                var preview = findSeat(result.respondentId)?.GetComponent<SpaceBuddySeatPreview>();
+                preview?.Helmet?.SetAiOutcome(!rejected);
+                preview?.Idle?.SetActivity(rejected
                     ? CrewActivity.Angry : CrewActivity.HandsUp);
                 var spokenDuration = audio?.RespondentReaction(result.identity == "HUMAN",
                     result.appearance?.head == 1, rejected) ?? 0f;

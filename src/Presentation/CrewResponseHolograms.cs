@@ -76,7 +76,7 @@ namespace CyneDex.Presentation
 
         private void OnGUI()
         {
-            using var __ = CrewUiTheme.Use();
+            using var theme = CrewUiTheme.Use();
             if (!shown || camera == null || cards.Count == 0) return;
             Styles(); double voteSeconds = Math.Max(0, previewVoteEnd - Time.realtimeSinceStartupAsDouble);
             // The red screen pulse appears only in the last five seconds of a running timer, and
@@ -89,9 +89,9 @@ namespace CyneDex.Presentation
             title.fontSize = Mathf.RoundToInt(17 * scale); body.fontSize = Mathf.RoundToInt(15 * scale);
             button.fontSize = selectedButton.fontSize = Mathf.RoundToInt(15 * scale); small.fontSize = Mathf.RoundToInt(12 * scale);
             // Cards are sorted by screen x so each one gets its own lane, left to right.
-            var anchors = cards.Where(c => c.Seat != null).OrderBy(c => Anchor(c).x).ToArray();
+            var laneCards = cards.Where(c => c.Seat != null).OrderBy(c => Anchor(c).x).ToArray();
             GUI.Label(new Rect(25, 18, Screen.width - 50, 54 * scale), question ?? "", title);
-            foreach (var card in anchors)
+            foreach (var card in laneCards)
             {
                 // z at or below zero means the anchor is behind the camera; the card is skipped
                 // but keeps its lane.
@@ -103,7 +103,7 @@ namespace CyneDex.Presentation
                 // ones still get 24.
                 float visibleHeight = Mathf.Clamp(measuredHeight, 24 * scale, 88 * scale);
                 float h = visibleHeight + 83 * scale;
-                int index = Array.IndexOf(anchors, card); float lane = (float)Screen.width / anchors.Length;
+                int index = Array.IndexOf(laneCards, card); float lane = (float)Screen.width / laneCards.Length;
                 // Each card is held inside its lane of Screen.width / count with 8 px margins, so
                 // neighbours never overlap.
                 float x = Mathf.Clamp(point.x - w / 2, index * lane + 8, (index + 1) * lane - w - 8);

@@ -178,7 +178,7 @@ public sealed class CrewTerminalView : MonoBehaviour {
         // value-changed listener ignores the field.text reset below.
         StopAllCoroutines();
         editing=false;if(ballot!=null)ballot.gameObject.SetActive(false);interaction.interactable=true;
-        readingArea.gameObject.SetActive(false);message.gameObject.SetActive(true);
+        readingArea.SetActive(false);message.gameObject.SetActive(true);
         status.text=title;message.text=prompt;message.rectTransform.sizeDelta=new Vector2(840,112);
         field.gameObject.SetActive(true);field.characterLimit=limit;field.text="";
         close.gameObject.SetActive(!online);close.interactable=true;
@@ -202,7 +202,7 @@ public sealed class CrewTerminalView : MonoBehaviour {
         // The read-only layout is applied only when the ballot is not yet showing, so repeated
         // updates do not reset scroll or hide the ballot.
         if(!ballot.gameObject.activeSelf)ReadOnly("ALEGE OM / AI PENTRU FIECARE",question);
-        readingArea.gameObject.SetActive(false);
+        readingArea.SetActive(false);
         status.text=alreadyVoted ? "BULETIN ÎNREGISTRAT" : eligible ? string.Format("ALEGE {0} IDENTITĂȚI · DERULEAZĂ",ShipBallotRules.Targets(responses).Length) : "ECHIPA ADVERSĂ VOTEAZĂ";
         ballot.Show(turnId,question,responses,names,ownVotes,eligible);
         Buttons(ballot.Progress,()=>BallotRequested?.Invoke(ballot.Choices));
@@ -230,7 +230,7 @@ public sealed class CrewTerminalView : MonoBehaviour {
     /// viewport. Canvases are forced to update before the scroll resets to the top, so the new
     /// height is used.
     /// </summary>
-    void ReadOnly(string title,string text){StopAllCoroutines();editing=false;if(ballot!=null)ballot.gameObject.SetActive(false);field.DeactivateInputField();field.gameObject.SetActive(false);status.text=title;message.gameObject.SetActive(false);readingArea.gameObject.SetActive(true);interaction.interactable=true;answerText.text=text;answerText.rectTransform.sizeDelta=new Vector2(780,Mathf.Max(284,answerText.preferredHeight+24));Canvas.ForceUpdateCanvases();answerScroll.StopMovement();answerScroll.verticalNormalizedPosition=1;close.gameObject.SetActive(!online);close.interactable=true;}
+    void ReadOnly(string title,string text){StopAllCoroutines();editing=false;if(ballot!=null)ballot.gameObject.SetActive(false);field.DeactivateInputField();field.gameObject.SetActive(false);status.text=title;message.gameObject.SetActive(false);readingArea.SetActive(true);interaction.interactable=true;answerText.text=text;answerText.rectTransform.sizeDelta=new Vector2(780,Mathf.Max(284,answerText.preferredHeight+24));Canvas.ForceUpdateCanvases();answerScroll.StopMovement();answerScroll.verticalNormalizedPosition=1;close.gameObject.SetActive(!online);close.interactable=true;}
     void Buttons(string caption,Action action,string other=null,Action otherAction=null){
         // Assigning an action replaces the previous one, so each button runs only the callback of
         // the latest screen.
