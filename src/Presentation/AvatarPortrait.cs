@@ -16,11 +16,11 @@ namespace CyneDex.Presentation
 		internal static bool TryCreate(Transform parent,AvatarAppearance appearance,out AvatarPortrait portrait)
 		{
 			portrait=null;
-			var references=Resources.Load<AvatarPortraitAssets>("Presentation/AvatarPortraitAssets");
-			var avatars=Resources.Load<AvatarReferences>("AvatarReferences");
+			var portraitAssets=Resources.Load<AvatarPortraitAssets>("Presentation/AvatarPortraitAssets");
+			var avatarReferences=Resources.Load<AvatarReferences>("AvatarReferences");
 			// Head 1 picks the female model; any other value picks male.
-			var source=references==null?null:appearance.head==1?references.female:references.male;
-			if(source==null||avatars==null)return false;
+			var source=portraitAssets==null?null:appearance.head==1?portraitAssets.female:portraitAssets.male;
+			if(source==null||avatarReferences==null)return false;
 
 			// The instantiated avatar is only a bake source and is always destroyed in finally, on
 			// success or failure.
@@ -45,8 +45,8 @@ namespace CyneDex.Presentation
 				var mesh=ExtractHead(avatar.transform,skin,head);
 				instance.assets.Add(mesh);
 				root.AddComponent<MeshFilter>().sharedMesh=mesh;
-				var skinMaterial=Pick(appearance.head==1?avatars.FemaleSkinMaterials:avatars.MaleSkinMaterials,appearance.skin);
-				var eyeMaterial=Pick(avatars.EyeMaterials,appearance.eyes);
+				var skinMaterial=Pick(appearance.head==1?avatarReferences.FemaleSkinMaterials:avatarReferences.MaleSkinMaterials,appearance.skin);
+				var eyeMaterial=Pick(avatarReferences.EyeMaterials,appearance.eyes);
 				// Slot 0 gets the chosen skin and slot 5 the eye material, falling back to the
 				// model's own when the list is empty.
 				root.AddComponent<MeshRenderer>().sharedMaterials=skin.sharedMaterials
@@ -69,8 +69,8 @@ namespace CyneDex.Presentation
 							.ToArray();
 					// These styles get a taller fit ratio, and style 6 is also enlarged by 12
 					// percent.
-					bool bald=appearance.hair==2||appearance.hair==5||appearance.hair==6;
-					FitHair(hair.transform,renderers,mesh.bounds,bald?1.15f:.65f,appearance.hair==6?1.12f:1f);
+					bool tallFit=appearance.hair==2||appearance.hair==5||appearance.hair==6;
+					FitHair(hair.transform,renderers,mesh.bounds,tallFit?1.15f:.65f,appearance.hair==6?1.12f:1f);
 				}
 
 				root.transform.SetParent(parent,false);

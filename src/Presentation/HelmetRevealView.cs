@@ -56,8 +56,8 @@ namespace CyneDex.Presentation
             tagIdentity.normal.textColor = marker;
             // The screen is split into three equal columns and the badge is kept inside the column
             // its anchor falls in, e.g. 1920 px gives 640 px columns and a 622 px maximum width.
-            float scanline = Screen.width/3f;
-            float maximum=scanline-18f;
+            float columnWidth = Screen.width/3f;
+            float maximum=columnWidth-18f;
             // The title shrinks one point at a time, never below 14, until the name plus 32 px
             // padding fits the column.
             while (tagTitle.fontSize>14 && tagTitle.CalcSize
@@ -79,9 +79,9 @@ namespace CyneDex.Presentation
                          tagStarted)/0.24f));
             // The segment is clamped to 0..2 so an anchor exactly on the right edge still maps to
             // the last column.
-            float segment=Mathf.Clamp(Mathf.Floor(screen.x/scanline),0,2);
+            float segment=Mathf.Clamp(Mathf.Floor(screen.x/columnWidth),0,2);
             float x = Mathf.Clamp(screen.x - width * 0.5f,
-                                  segment*scanline+8,(segment+1)*scanline-width-8);
+                                  segment*columnWidth+8,(segment+1)*columnWidth-width-8);
             // GUI y grows downward while screen y grows upward, hence the flip; the 7 px offset
             // eases to zero as the badge mounts.
             float y = Mathf.Clamp(Screen.height - screen.y - height
@@ -128,11 +128,11 @@ namespace CyneDex.Presentation
             rim.gameObject.SetActive(false);
 
             shell = BuildShell();
-            var glass = new GameObject("Hollow helmet", typeof(MeshFilter), typeof(MeshRenderer));
-            glass.transform.SetParent(transform, false);
-            glass.transform.localPosition = new Vector3(0, 1.9f, 0);
-            glass.GetComponent<MeshFilter>().sharedMesh = shell;
-            glass.GetComponent<MeshRenderer>().sharedMaterial = gray;
+            var helmet = new GameObject("Hollow helmet", typeof(MeshFilter), typeof(MeshRenderer));
+            helmet.transform.SetParent(transform, false);
+            helmet.transform.localPosition = new Vector3(0, 1.9f, 0);
+            helmet.GetComponent<MeshFilter>().sharedMesh = shell;
+            helmet.GetComponent<MeshRenderer>().sharedMaterial = gray;
 
             hinge = new GameObject("Visor hinge").transform;
             hinge.SetParent(transform, false);
@@ -219,13 +219,13 @@ namespace CyneDex.Presentation
         /// </summary>
         static Mesh BuildShell()
         {
-            const float rimAngle = 0.88f, roundStart = 3.1365926f;
+            const float rimAngle = 0.88f, poleAngle = 3.1365926f;
             var vertices = new List<Vector3>(); var triangles = new List<int>();
             const int columns = 41;
             for (int layer = 0; layer < 2; layer++) for (int ring = 0; ring <= 16; ring++)
-            { float radial = Mathf.Lerp(rimAngle,roundStart,ring/16f);
+            { float polar = Mathf.Lerp(rimAngle,poleAngle,ring/16f);
               for (int i = 0; i <= 40; i++) { float a = i*Mathf.PI*2/40, radius = layer==0?.39f:.35f;
-                vertices.Add(new Vector3(Mathf.Cos(a)*Mathf.Sin(radial),Mathf.Sin(a)*Mathf.Sin(radial),Mathf.Cos(radial))*radius); } }
+                vertices.Add(new Vector3(Mathf.Cos(a)*Mathf.Sin(polar),Mathf.Sin(a)*Mathf.Sin(polar),Mathf.Cos(polar))*radius); } }
             int inner=columns*17;
             for (int layer=0;layer<2;layer++) for (int ring=0;ring<16;ring++) for (int i=0;i<40;i++)
             { int p=layer*inner+ring*columns+i,d=p+columns;

@@ -18,7 +18,7 @@ public sealed class LocalTurnDemo:MonoBehaviour{
  /// Team 0 asks on even halves and team 1 on odd ones, so halves 0..5 give three rounds with each
  /// team asking once per round.
  /// </summary>
- int Asking=>halfIndex%2;int Responding=>1-Asking;CyneDex.Online.Scoreboard board;
+ int Asking=>halfIndex%2;int Responding=>1-Asking;Scoreboard board;
  void Start(){cameraRig=GetComponent<ShipPreviewController>();audio=GetComponent<ShipAudioDirector>();
   // The hologram ballot is always credited to the asking team, unlike terminal ballots, which
   // carry their own team index.
@@ -45,8 +45,8 @@ public sealed class LocalTurnDemo:MonoBehaviour{
   match=new ShipMatch{mode="THREE_RESPONDENTS",turnId=Guid.NewGuid().ToString(),askingTeam=team,round=halfIndex/2+1,half=halfIndex%2+1,scoreboard=board};
   var roster=new List<CrewMember>();
   // Seats with negative z belong to BLUE (0) and the rest to RED (1), ordered left to right by x.
-  for(int team2=0;team2<2;team2++){var sitting=cameraRig.seats.Where(s=>s!=null&&((s.position.z<0)?0:1)==team2).OrderBy(s=>s.position.x).ToArray();
-    for(int i=0;i<sitting.Length;i++){var id=Guid.NewGuid().ToString();roster.Add(new CrewMember{participantId=id,displayName="Crew "+id.Substring(0,4),team=team2==0?"BLUE":"RED"});seats[id]=sitting[i];}}
+  for(int side=0;side<2;side++){var sitting=cameraRig.seats.Where(s=>s!=null&&((s.position.z<0)?0:1)==side).OrderBy(s=>s.position.x).ToArray();
+    for(int i=0;i<sitting.Length;i++){var id=Guid.NewGuid().ToString();roster.Add(new CrewMember{participantId=id,displayName="Crew "+id.Substring(0,4),team=side==0?"BLUE":"RED"});seats[id]=sitting[i];}}
   // The first seated crew of the asking team becomes the questioner; this throws if that team has
   // no seat.
   match.participants=roster.ToArray();match.questionerId=roster.First(p=>p.team==team).participantId;
@@ -128,7 +128,7 @@ public sealed class LocalTurnDemo:MonoBehaviour{
   if(phase=="FINISHED"||showingExample)hologram.Final(board,"BLUE",true,()=>{if(showingExample)showingExample=false;else Restart();},showingExample?"Înapoi la demo":"Revanșă");
   else{
    if(phase=="VOTE"||phase=="ANSWER")foreach(var r in match.respondents)hologram.Seat(cameraRig.previewCamera,seats[r.respondentId],match.participants.First(p=>p.participantId==r.respondentId).displayName,phase=="VOTE"?"A răspuns":"Răspunde");
-   string text=phase=="QUESTION"?"Scrie o întrebare pentru toți cei trei adversari.":phase=="ANSWER"?"Scrie răspunsul propriu. Demo-ul completează celelalte două răspunsuri.":phase=="VOTE"?"Alege OM sau AI pentru fiecare, apoi confirmă buletinul.":CyneDex.Online.MatchHologram.TeamName(match.askingTeam)+" · "+CyneDex.Online.MatchHologram.Points(match.result?.teamPoints??0)+" puncte";
+   string text=phase=="QUESTION"?"Scrie o întrebare pentru toți cei trei adversari.":phase=="ANSWER"?"Scrie răspunsul propriu. Demo-ul completează celelalte două răspunsuri.":phase=="VOTE"?"Alege OM sau AI pentru fiecare, apoi confirmă buletinul.":MatchHologram.TeamName(match.askingTeam)+" · "+MatchHologram.Points(match.result?.teamPoints??0)+" puncte";
    hologram.Status($"{phase} · Runda {match.round}/3 · Jumătatea {match.half}/2",text,$"Albastru {MatchHologram.Points(board.rows[0].points)} · Roșu {MatchHologram.Points(board.rows[1].points)}",()=>{GUI.enabled=!transitioning;
     // GUI.enabled is restored after the buttons so the disabled state does not leak into later
     // IMGUI drawing.
@@ -138,7 +138,7 @@ public sealed class LocalTurnDemo:MonoBehaviour{
  /// Also called from OnDisable; it leaves the terminals visible and idle and hands the camera back
  /// to the overview.
  /// </summary>
- public void StopForArtPreview(){StopAllCoroutines();running=transitioning=false;reveal?.Close();responseHolograms?.Clear();cameraRig.IsTurnDemoActive=false;foreach(var v in terminals){v.SetMonitorVisible(true);v.Idle();}cameraRig.Overview();}
+ public void StopForArtPreview(){StopAllCoroutines();running=transitioning=false;reveal?.Close();responseHolograms?.Clear();cameraRig.IsTurnDemoActive=false;foreach(var terminal in terminals){terminal.SetMonitorVisible(true);terminal.Idle();}cameraRig.Overview();}
 
  void OnDisable(){if(cameraRig!=null)StopForArtPreview();}
  void OnDestroy(){hologram.Release();}
