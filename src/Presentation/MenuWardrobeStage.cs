@@ -197,8 +197,8 @@ namespace CyneDex.Presentation
             float aspect = Screen.width / (float)Mathf.Max(1, Screen.height);
             // Moves the focus right by 20% of the visible width so the figure sits off-centre,
             // leaving room for the panel. At 16:9 and height 3.66 that is about 1.30.
-            float preview = height * aspect * 0.20f;
-            Vector3 offsetFocus = focus + Vector3.right * preview;
+            float sideOffset = height * aspect * 0.20f;
+            Vector3 offsetFocus = focus + Vector3.right * sideOffset;
             ship.FrameMenu(offsetFocus + Vector3.forward * distance, offsetFocus, cut);
             if (cut) stand.localRotation = Quaternion.Euler(0, yaw, 0);
         }

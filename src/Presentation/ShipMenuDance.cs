@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.Animations;
 using UnityEngine.Playables;
 using UnityEngine.UI;
-using AnimationClip = UnityEngine.AnimationClip;
 
 namespace CyneDex.Presentation {
   /// <summary>The menu's Space Buddy salsa on the bridge's lower deck.</summary>
@@ -138,22 +137,22 @@ namespace CyneDex.Presentation {
 
       groundMesh = new() { name = "Menu dance grounding" };
       dancerSkin.BakeMesh(groundMesh);
-      var size = groundMesh.bounds;
-      float currentHeight = dancerSkin.transform.TransformVector(Vector3.up * size.size.y).magnitude;
+      var bounds = groundMesh.bounds;
+      float currentHeight = dancerSkin.transform.TransformVector(Vector3.up * bounds.size.y).magnitude;
       // The mascot is scaled to 1.85 units tall. The guard skips a degenerate mesh, which would
       // otherwise divide by nearly zero.
       if (currentHeight > .001f) dancer.transform.localScale *= 1.85f / currentHeight;
       // Turn the model on the ground so its eyes face the travelling camera.
       var eye = dancer.GetComponentsInChildren<Transform>().FirstOrDefault(bone => bone.name == "EyeL");
       if (eye != null && eye.parent != null) {
-        var head = Vector3.ProjectOnPlane(eye.position - eye.parent.position, Vector3.up);
+        var facing = Vector3.ProjectOnPlane(eye.position - eye.parent.position, Vector3.up);
         var towardCamera = Vector3.ProjectOnPlane(CameraOrigin - Stage, Vector3.up);
-        if (head.sqrMagnitude > 0.0001f)
-          dancer.transform.rotation = Quaternion.FromToRotation(head, towardCamera) * dancer.transform.rotation;
+        if (facing.sqrMagnitude > 0.0001f)
+          dancer.transform.rotation = Quaternion.FromToRotation(facing, towardCamera) * dancer.transform.rotation;
       }
       // This uses the bottom-centre of the baked bounds, taken after scaling and turning, so the
       // feet sit on the deck point.
-      var lowest = dancerSkin.transform.TransformPoint(new Vector3(size.center.x, size.min.y, size.center.z));
+      var lowest = dancerSkin.transform.TransformPoint(new Vector3(bounds.center.x, bounds.min.y, bounds.center.z));
       dancer.transform.position += Stage - lowest;
       stageOrigin = dancer.transform.position;
       // The hips reference for drift clamping is taken from the grounded first pose.
