@@ -22,7 +22,7 @@ namespace CyneDex.Presentation
         bool showingOverview = true, cameraMotion = true;
         Vector3 overviewPosition, targetPosition;
         Quaternion overviewRotation, targetRotation;
-        int selectedSeat;
+        int nextSeat;
         float darkness;
         CrewBlackoutOverlay blackoutOverlay;
         bool blackingOut, showingMenuSet;
@@ -83,11 +83,11 @@ namespace CyneDex.Presentation
                 aim = Quaternion.AngleAxis(seatedLookAngles.x, Vector3.up) * aim * Quaternion.Euler(seatedLookAngles.y, 0f, 0f);
             // Frame-rate independent easing: each frame covers 1 - e^(-3·dt) of the remaining gap,
             // about 4.9% at 60 fps.
-            float seconds = 1f - Mathf.Exp(-3f * Time.deltaTime);
-            previewCamera.transform.position = Vector3.Lerp(previewCamera.transform.position, targetPosition, seconds);
+            float blend = 1f - Mathf.Exp(-3f * Time.deltaTime);
+            previewCamera.transform.position = Vector3.Lerp(previewCamera.transform.position, targetPosition, blend);
             // Look input follows much faster than the eased travel.
-            float rotationSeconds = seatedLookActive ? 1f - Mathf.Exp(-16f * Time.deltaTime) : seconds;
-            previewCamera.transform.rotation = Quaternion.Slerp(previewCamera.transform.rotation, aim, rotationSeconds);
+            float rotationBlend = seatedLookActive ? 1f - Mathf.Exp(-16f * Time.deltaTime) : blend;
+            previewCamera.transform.rotation = Quaternion.Slerp(previewCamera.transform.rotation, aim, rotationBlend);
         }
         public void SetSeatedLookBlocked(bool blocked)
         {
@@ -167,11 +167,10 @@ namespace CyneDex.Presentation
         {
             if (seats == null || seats.Length == 0) return;
             CloseArtVisor();
-            // Cycles through the seats, and selectedSeat keeps counting up. artSeat remembers
+            // Cycles through the seats, and nextSeat keeps counting up. artSeat remembers
             // which seat the visor and preview buttons act on.
-            artSeat = selectedSeat++ % seats.Length;
-            Transform seat = seats[artSeat];
-            FocusSeat(seat);
+            artSeat = nextSeat++ % seats.Length;
+            FocusSeat(seats[artSeat]);
         }
         void CloseArtVisor()
         {
@@ -231,10 +230,10 @@ namespace CyneDex.Presentation
             if (won.HasValue)
             {
                 if (!human) character?.Helmet?.SetAiOutcome(!won.Value);
-                float lifetime = audio?.RespondentReaction(human, appearance.head == 1, won.Value) ?? 0f;
+                float reactionDuration = audio?.RespondentReaction(human, appearance.head == 1, won.Value) ?? 0f;
                 // Waits out the reaction audio plus 0.12 s; with no audio director this falls to
                 // just 0.12 s.
-                yield return new WaitForSeconds(lifetime + 0.12f);
+                yield return new WaitForSeconds(reactionDuration + 0.12f);
                 audio?.RevealComplete();
             }
             artReveal = null;
@@ -261,11 +260,11 @@ namespace CyneDex.Presentation
         {
             SetTableHologramVisible(true);
             showingOverview = false;
-            float viewportWidth = 0.62f;
+            float screenWidth = 0.62f;
             // Distance at which a 0.62-unit-wide screen fills 72% of the vertical view, e.g. about
             // 0.74 units at 60° FOV. It is never closer than 0.72 units.
             float distance = Mathf.Max(0.72f,
-                viewportWidth / (2f * Mathf.Tan(previewCamera.fieldOfView * Mathf.Deg2Rad / 2f) * 0.72f));
+                screenWidth / (2f * Mathf.Tan(previewCamera.fieldOfView * Mathf.Deg2Rad / 2f) * 0.72f));
             targetPosition = screen.position + screen.forward * distance;
             targetRotation = Quaternion.LookRotation(screen.position - targetPosition, screen.up);
         }
@@ -483,7 +482,7 @@ namespace CyneDex.Presentation
                     CloseArtVisor();
                     artMode = true;
                     artSeat = 0;
-                    selectedSeat = 1;
+                    nextSeat = 1;
                     if (seats != null && seats.Length > 0) FocusSeat(seats[0]);
                 }
                 if (artMode && !IsTurnDemoActive && seats != null && seats.Length > 0)

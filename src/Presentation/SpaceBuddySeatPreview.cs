@@ -198,11 +198,11 @@ namespace CyneDex.Presentation
             Aim(Bone("Neck"), Head, transform.up);
             // Moves the whole model so the hips land at seat-local (0, 0.70, -0.06).
             model.transform.position += transform.TransformPoint(new Vector3(0f, 0.70f, -0.06f)) - hips.position;
-            var legArms = new List<ArmPose>();
+            var armPoses = new List<ArmPose>();
             foreach (var side in new[] { "Left", "Right" })
             {
-                var bone = Bone(side + "UpLeg"); var lower = Bone(side + "Leg"); var ankle = Bone(side + "Foot"); var toe = Bone(side + "ToeBase");
-                Aim(bone, lower, transform.forward - transform.up * 0.18f);
+                var upperLeg = Bone(side + "UpLeg"); var lower = Bone(side + "Leg"); var ankle = Bone(side + "Foot"); var toe = Bone(side + "ToeBase");
+                Aim(upperLeg, lower, transform.forward - transform.up * 0.18f);
                 Aim(lower, ankle, -transform.up);
                 Aim(ankle, toe, transform.forward);
 
@@ -221,9 +221,9 @@ namespace CyneDex.Presentation
                 pose.upperRest = pose.upper.localRotation;
                 pose.lowerRest = pose.lower.localRotation;
                 pose.wristRest = pose.hand.localRotation;
-                legArms.Add(pose);
+                armPoses.Add(pose);
             }
-            arms = legArms.ToArray();
+            arms = armPoses.ToArray();
             MaintainHands();
         }
 
@@ -262,10 +262,10 @@ namespace CyneDex.Presentation
                 var upperLength = Vector3.Distance(shoulder, arm.lower.position);
                 var lowerLength = Vector3.Distance(arm.lower.position, arm.hand.position);
                 if (upperLength < 0.0001f || lowerLength < 0.0001f) continue;
-                var skin = Idle != null ? Idle.HandOffset(arm.side) : Vector3.zero;
+                var handOffset = Idle != null ? Idle.HandOffset(arm.side) : Vector3.zero;
                 // The hand target is in seat space, shifted by the current gesture offset from the
                 // idle.
-                var target = transform.TransformPoint(new Vector3(arm.side * 0.43f, 0.84f, 0.30f) + skin);
+                var target = transform.TransformPoint(new Vector3(arm.side * 0.43f, 0.84f, 0.30f) + handOffset);
                 var hint = transform.TransformPoint(new Vector3(arm.side * 0.68f, 0.99f, -0.14f));
                 var direction = (target - shoulder).normalized;
                 // Clamping the reach between |a - b| and a + b keeps the law of cosines below
@@ -318,8 +318,7 @@ namespace CyneDex.Presentation
 
         private void DyeSuit()
         {
-            var commanderRed = new Color(0.9f, 0.22f, 0.2f);
-            var suitColor = BlueTeam ? new Color(0.16f, 0.48f, 0.9f) : commanderRed;
+            var suitColor = BlueTeam ? new Color(0.16f, 0.48f, 0.9f) : new Color(0.9f, 0.22f, 0.2f);
             // Each source material is copied only once, and every slot that used it shares the
             // copy.
             var duplicates = new Dictionary<Material, Material>();
@@ -562,8 +561,6 @@ namespace CyneDex.Presentation
             if (chest) chest.localRotation = chestRest;
             if (neck) neck.localRotation = neckRest;
             if (head) head.localRotation = headRest;
-            // Return to the captured rest pose so a disabled object does not
-            // keep the last idle pose.
             maintainHands?.Invoke();
         }
     }
