@@ -236,15 +236,15 @@ namespace CyneDex.Online
             if (!offline && terminals != null)
             {
                 WirePayload terminalRoom = session?.Room;
-                ShipPhaseClock pulse = session?.PhaseClock;
+                ShipPhaseClock clock = session?.PhaseClock;
                 double terminalNow = Time.realtimeSinceStartupAsDouble;
                 for (int index = 0; index < terminals.Length; index++)
                 {
                     CrewTerminalView terminal = terminals[index];
                     if (terminal == null) continue;
                     terminal.SetPhaseCountdown(
-                        terminalRoom?.phase, pulse?.Remaining(terminalNow) ?? 0d,
-                        pulse?.Fraction(terminalNow) ?? 0f, !offline && (pulse?.Active ?? false),
+                        terminalRoom?.phase, clock?.Remaining(terminalNow) ?? 0d,
+                        clock?.Fraction(terminalNow) ?? 0f, !offline && (clock?.Active ?? false),
                         session != null && !offline && !session.Busy
                             && primaryTeam == index
                             && primaryAction is "ASK_QUESTION" or "SUBMIT_ANSWER");
@@ -263,7 +263,7 @@ namespace CyneDex.Online
                 menuCanvas.profilePortrait.uvRect = new Rect(0f, 0f, 1f, 1f);
             }
             RoomListing candidate = session?.Ready == true
-                ? System.Linq.Enumerable.FirstOrDefault(session.Servers, entry => entry.joinable)
+                ? session.Servers.FirstOrDefault(entry => entry.joinable)
                 : null;
             // The match-found sound plays once each time the first joinable room changes to a new
             // room id, not on every frame it stays listed.
@@ -408,7 +408,7 @@ namespace CyneDex.Online
             // -1 means no terminal owns input.
             bool typing = primaryTeam >= 0 && terminals[primaryTeam].IsTyping;
             communication.Tick(typing);
-            // No crewmate turns to your key-wing while you type or speak over the radio.
+            // Seated look is blocked while you type or speak over the radio.
             ship.SetSeatedLookBlocked(typing || communication.IsTyping);
             // Input is pending when the session is not ready or busy, or when text phases are on
             // but the session cannot accept text.
@@ -466,7 +466,7 @@ namespace CyneDex.Online
                 foreach (CrewTerminalView t in terminals)
                 {
                     t?.SetRetracted(false);
-                    t?.Waiting(room == null ? "Alege o cameră." : "Camera " + room.roomId + System.Environment.NewLine + "Așteptăm echipajul.");
+                    t?.Waiting(room == null ? "Alege o cameră." : "Camera " + room.roomId + Environment.NewLine + "Așteptăm echipajul.");
                 }
                 return;
             }
@@ -550,7 +550,7 @@ namespace CyneDex.Online
                     answer = room.phase == "ANSWER" ? null :
                         translation?.Answer(response.respondentId, response.answer) ?? response.answer
                 }).ToArray();
-            var declaredTeams = localizedRespondents
+            var respondentNames = localizedRespondents
                 .Select(respondent => SeatName(match, respondent.respondentId)).ToArray();
             // When neither the turn, the phase nor the player's own action changed, the terminal
             // keeps its current editor and its draft; only the question text is refreshed.
@@ -620,7 +620,7 @@ namespace CyneDex.Online
                 foreach (CrewTerminalView terminal in terminals)
                     terminal.SetMonitorVisible(false);
                 responseHolograms.Show(ship.previewCamera, match.turnId, question,
-                    localizedRespondents, declaredTeams,
+                    localizedRespondents, respondentNames,
                     actorId => seatsByActor.TryGetValue(actorId, out Transform seat) ? seat : null,
                     match.ownVotes, self?.team == match.askingTeam && self.identity == "HUMAN",
                     match.earlyReveals);
@@ -674,7 +674,7 @@ namespace CyneDex.Online
             // ordered left to right by x, matching TeamIndex where BLUE is 0 and RED is 1.
             foreach (int team in new[] { 0, 1 })
             {
-                Transform[] prefab = ship.seats
+                Transform[] sideSeats = ship.seats
                     .Where(seat => seat != null && (seat.position.z >= 0f ? 1 : 0) == team)
                     .OrderBy(seat => seat.position.x)
                     .ToArray();
@@ -683,8 +683,8 @@ namespace CyneDex.Online
                 // Extra participants beyond the seats on a side, or extra seats beyond the
                 // participants, are left unmapped; callers must handle actors missing from
                 // seatsByActor.
-                for (int index = 0; index < Math.Min(prefab.Length, participants.Length); index++)
-                    seatsByActor[participants[index].participantId] = prefab[index];
+                for (int index = 0; index < Math.Min(sideSeats.Length, participants.Length); index++)
+                    seatsByActor[participants[index].participantId] = sideSeats[index];
             }
         }
 
@@ -767,15 +767,15 @@ namespace CyneDex.Online
             turnMarker.PointAt(asker, ship.previewCamera, false);
             // Their eyes follow whichever crewmate is speaking. While one seat holds the
             // stage, the others look at it and do not fidget; everyone is back by the vote.
-            Transform spokenHead = asker?.GetComponent<SpaceBuddySeatPreview>()?.Head;
+            Transform speakerHead = asker?.GetComponent<SpaceBuddySeatPreview>()?.Head;
             foreach (Transform seat in ship.seats)
             {
                 SpaceBuddySeatedIdle idle = seat?.GetComponent<SpaceBuddySeatPreview>()?.Idle;
                 if (idle == null)
                     continue;
                 // The speaker gets no attention target; everyone else looks at the speaker's head.
-                // With no asker, spokenHead is null and all seats go idle.
-                idle.Attention = seat == asker ? null : spokenHead;
+                // With no asker, speakerHead is null and all seats go idle.
+                idle.Attention = seat == asker ? null : speakerHead;
                 idle.SetActivity(asker == null ? CrewActivity.Idle
                     : seat == asker ? CrewActivity.Speaking : CrewActivity.Listening);
             }
@@ -874,8 +874,8 @@ namespace CyneDex.Online
                 return "Tura anulată din cauza unei probleme tehnice";
             if (match.result.outcome == "QUESTION_TIMEOUT")
                 return "Întrebarea nu a fost trimisă · −1 punct pentru echipă";
-            string verdict = MatchHologram.TeamName(match.askingTeam);
-            return $"{verdict}  {MatchHologram.Points(match.result.teamPoints)} puncte";
+            string teamName = MatchHologram.TeamName(match.askingTeam);
+            return $"{teamName}  {MatchHologram.Points(match.result.teamPoints)} puncte";
         }
 
         private void SaveSettings()
@@ -943,11 +943,11 @@ namespace CyneDex.Online
                 }
                 GUI.enabled = true;
                 menu.End();
-                this.communication.Draw(room, menu);
+                communication.Draw(room, menu);
                 return;
             }
             DrawMatch(room);
-            this.communication.Draw(room, menu);
+            communication.Draw(room, menu);
             if (room.phase is "QUESTION" or "ANSWER")
                 CrewPhaseTimer.Draw(room.phase, session.PhaseClock.Remaining(Time.realtimeSinceStartupAsDouble),
                     session.PhaseClock.Fraction(Time.realtimeSinceStartupAsDouble),
@@ -981,7 +981,7 @@ namespace CyneDex.Online
             if (menuCanvas != null)
                 return;
             menuDance?.DrawFeed();
-            bool handshaking = session != null;
+            bool searching = session != null;
             RoomListing candidate = session?.Ready == true
                 ? session.Servers.FirstOrDefault(entry => entry.joinable) : null;
             if (candidate?.roomId != announcedRoomId)
@@ -990,13 +990,13 @@ namespace CyneDex.Online
                 if (candidate != null)
                     shipAudio?.MatchFound();
             }
-            bool canCancel = candidate != null || settingsOpen;
-            bool canAccept = handshaking && session?.JoiningRoom != true;
-            string status = handshaking ? SearchStatus() : connectionError;
-            ShipFrontMenu.Action action = menu.Home(displayName.Trim(), handshaking, canCancel,
-                canAccept, status);
+            bool modal = candidate != null || settingsOpen;
+            bool canCancel = searching && session?.JoiningRoom != true;
+            string status = searching ? SearchStatus() : connectionError;
+            ShipFrontMenu.Action action = menu.Home(displayName.Trim(), searching, modal,
+                canCancel, status);
             // Escape cancels, never accepts.
-            if (canAccept && Event.current.type == EventType.KeyDown
+            if (canCancel && Event.current.type == EventType.KeyDown
                 && Event.current.keyCode == KeyCode.Escape)
             {
                 Event.current.Use();
